@@ -8,7 +8,6 @@ using SQL;
 using UnityEngine.UIElements;
 using Button = UnityEngine.UI.Button;
 using Toggle = UnityEngine.UI.Toggle;
-using SimpleFileBrowser;
 using static FilePickerLandeBex;
 
 public class AddExtCollectionFromPrefab : MonoBehaviour

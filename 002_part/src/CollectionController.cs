@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using Mono.Data.Sqlite;
-using NKStudio;
-using QRCoder.Unity;
 using SQL;
 using TMPro;
 using UnityEngine;

@@ -7,10 +7,8 @@ using UnityEngine;
 using System.Threading;
 using System.Linq;
 using UnityEngine.UIElements;
-using static SCRIPT_VALUES;
 using System.Collections.Concurrent;
 using static ApplicationData;
-using static DataBase;
 using TMPro;
 
 public class FileServer : MonoBehaviour

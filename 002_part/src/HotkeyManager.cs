@@ -5,8 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
-using static ProgramParam.AppParam;
-using XTools;
 
 /// <summary>
 /// Менеджер горячих клавиш. Управляет хоткеями

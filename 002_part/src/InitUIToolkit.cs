@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using SQL;
-using UI_Toolkit.scripts.AdminPanel;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UI;

@@ -8,27 +8,16 @@ using TMPro;
 using System.Diagnostics;
 using Debug = UnityEngine.Debug;
 using static ApplicationData;
-using Stopwatch = Unity.Profiling.ProfilerRecorder;
 using UnityEngine.EventSystems;
-using SimpleFileBrowser;
 using QRCoder;
-using System.Windows.Forms;
 using Cursor = UnityEngine.Cursor;
 using Color = UnityEngine.Color;
 using UnityEngine.UIElements;
 using Toggle = UnityEngine.UIElements.Toggle;
 using Button = UnityEngine.UIElements.Button;
-using NKStudio;
 using PlayerPrefs = UnityEngine.PlayerPrefs;
-using Proyecto26;
 using Scrollbar = UnityEngine.UI.Scrollbar;
 using Text = UnityEngine.UI.Text;
-using Security.Cryptography;
-using RestClient = Proyecto26.RestClient;
-using IAvaliable.Interfaces;
-using Architecture.TimeProvider.Impl;
-using ICommon.Inteface;
-using Core.NotifyData;
 
 
 /// <summary>

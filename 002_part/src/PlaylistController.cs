@@ -36,7 +36,7 @@ public class PlaylistController :  MonoBehaviour
             dialogPref.GetComponent<Dialog>().Setup("Внимание!", "Плейлист пуст!", 2);
             return;
         }
-        string url = ApplicationData.collectionController._allTracksPlaylist[0].trackPath;
+        string url = ApplicationData.collectionController._allTracksPlaylist[0].path;
 
         // The title is cleaned the same way as the "next track" labels, so '=' in a file name
         // shows as '-'.
@@ -44,7 +44,7 @@ public class PlaylistController :  MonoBehaviour
 
         if(ApplicationData.collectionController._allTracksPlaylist.Count > 1)
         {
-            string urlNext = ApplicationData.collectionController._allTracksPlaylist[1].trackPath;
+            string urlNext = ApplicationData.collectionController._allTracksPlaylist[1].path;
             nextTrackTittle = "Следующй трек: " + Path.GetFileNameWithoutExtension(urlNext).Replace("=", "-") + "; через ";
         }
         else
@@ -75,7 +75,7 @@ public class PlaylistController :  MonoBehaviour
             }
             var _allTracksPlaylist0 = ApplicationData.collectionController._allTracksPlaylist[0];
 
-            ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.trackPath);
+            ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.path);
             // The track is removed only after it starts, so index 0 is always the track being
             // started.
             ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
@@ -145,7 +145,7 @@ public class PlaylistController :  MonoBehaviour
             yield break;
         }
         var _allTracksPlaylist0 = ApplicationData.collectionController._allTracksPlaylist[0];
-        ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.trackPath);
+        ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.path);
         ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
         ApplicationData.collectionController.InitializeListViewPlaylist(false);
     }
@@ -173,7 +173,7 @@ public class PlaylistController :  MonoBehaviour
         if (ApplicationData.collectionController._allTracksPlaylist.Count > 0 && ApplicationData.showNextTrackTittle
             && ApplicationData.playPlaylist)
         {
-            string url = ApplicationData.collectionController._allTracksPlaylist[0].trackPath;
+            string url = ApplicationData.collectionController._allTracksPlaylist[0].path;
 
             // Between songs the countdown is shown in the title; during a song the wait is
             // estimated from the song's remaining time plus the pause.

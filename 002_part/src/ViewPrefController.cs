@@ -5,12 +5,9 @@ using TMPro;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using System.IO;
-using DefaultNamespace;
 using UnityEngine.Video;
 using UnityEngine.Events;
-using NKStudio;
 using Cysharp.Threading.Tasks;
-using Ookii.Dialogs;
 
 public class ViewPrefController : MonoBehaviour
 {
