@@ -226,7 +226,8 @@ public class AudioPlayerBackground : MonoBehaviour
 
     public void SetMode(int _mode)
     {
-        mode = _mode;
+        // Кнопка переключает режим на шаг вперёд, поэтому начинаем с предыдущего
+        mode = (_mode + 2) % 3;
         SetAudioPhoneModePlaying(InitUIToolkit.Instance.audiophoneLoopBtn);
 
     }

@@ -192,6 +192,9 @@ public class CollectionController : MonoBehaviour
         PlaylistInfo _collectionInfo = new PlaylistInfo("Favourites", 0);
         List<(string name, string path)> _list = await SQL.PlaylistStatic.GetTracksAsync("Favourites");
         _allTracksFavourite = new Playlist( _collectionInfo, _list);
+        await SQL.PlaylistStatic.CreateTable("Tracks");
+        await SQL.PlaylistsInfo.AddPlaylistInfo("Tracks", 0);
+        _allTracksCollection = new Playlist(new PlaylistInfo("Tracks", 0), await SQL.PlaylistStatic.GetTracksAsync("Tracks"));
 
         Debug.Log("1--- InitializeExtCollections");
         await InitializeExtCollections();

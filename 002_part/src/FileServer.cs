@@ -431,7 +431,7 @@ public class FileServer : MonoBehaviour
             {
                 string name = item.Item1;
                 string path = item.Item2;
-                tracks.Add(new TrackData { name = Path.GetFileNameWithoutExtension(name), path = path });
+                tracks.Add(new TrackData { name = name, path = path });
             }
 
             var playlist = new PlaylistResponse
@@ -620,7 +620,7 @@ public class FileServer : MonoBehaviour
         {
             searchResponse.results.Add(new FileData
             {
-                name = Path.GetFileNameWithoutExtension(item.Item1),
+                name = item.Item1,
                 path = item.Item2
             });
         }
@@ -941,7 +941,7 @@ public class FileServer : MonoBehaviour
                 {
                     mainThreadActions.Enqueue(() =>
                     {
-                        InitUIToolkit.Instance.audioPhoneSliderVolume.value = Convert.ToInt32(command.value);
+                        InitUIToolkit.Instance.audioPhoneSliderVolume.value = Convert.ToInt32(command.value) / 100f;
                         audioSourceBackground.SetVolume(Convert.ToInt32(command.value) / 100f);
                     });
                 }

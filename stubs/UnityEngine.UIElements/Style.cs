@@ -31,7 +31,8 @@ namespace UnityEngine.UIElements
     public struct StyleFloat { public float value; public static implicit operator StyleFloat(float v) => new() { value = v }; }
     public struct StyleColor { public Color value; public static implicit operator StyleColor(Color v) => new() { value = v }; }
     public struct StyleEnum<T> where T : struct { public T value; public static implicit operator StyleEnum<T>(T v) => new() { value = v }; }
-    public struct StyleBackground { public Texture2D value; public StyleBackground(Texture2D v) { value = v; } }
+    public struct Background { public Texture2D texture; public RenderTexture renderTexture; public static Background FromRenderTexture(RenderTexture t) => new() { renderTexture = t }; }
+    public struct StyleBackground { public Background value; public StyleBackground(Texture2D v) { value = new() { texture = v }; } public StyleBackground(Background v) { value = v; } }
 
     public interface IStyle
     {

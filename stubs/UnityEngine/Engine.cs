@@ -59,6 +59,14 @@ namespace UnityEngine
             foreach (var m in Live().ToList()) Send(m, "OnApplicationQuit");
             foreach (var g in objects.Where(g => g.transform.parent == null).ToList()) DestroyNow(g);
             PlayerPrefs.Save();
+            objects.Clear(); running.Clear(); doomed.Clear(); // the next scene starts from nothing
+            Application.quitRequested = false;
+        }
+
+        /// <summary>Makes a built object a prefab asset: out of the scene (never updated or found), only Instantiate copies it.</summary>
+        public static void MakeAsset(GameObject prefab)
+        {
+            foreach (var t in prefab.GetComponentsInChildren<Transform>(true)) objects.Remove(t.gameObject);
         }
 
         static IEnumerable<MonoBehaviour> Live() =>

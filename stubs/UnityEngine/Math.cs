@@ -81,6 +81,12 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
+    public static class ColorUtility
+    {
+        static int Byte(float v) => (int)MathF.Round(Mathf.Clamp01(v) * 255f);
+        public static string ToHtmlStringRGB(Color c) => $"{Byte(c.r):X2}{Byte(c.g):X2}{Byte(c.b):X2}";
+    }
+
     public struct Rect
     {
         public float x, y, width, height;

@@ -103,6 +103,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
@@ -132,7 +133,7 @@ namespace UnityEngine
             var found = new List<T>();
             void Walk(Transform t)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+                if (!includeInactive && t != transform && !t.gameObject.activeInHierarchy) return; // the object itself is always searched
                 found.AddRange(t.gameObject.components.Where(c => !c.destroyed).OfType<T>());
                 foreach (var child in t.children.ToList()) Walk(child);
             }

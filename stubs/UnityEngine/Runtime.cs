@@ -53,7 +53,7 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         public static string version = "1.0.0";
         public static bool isPlaying => true;
-        public static bool quitRequested { get; private set; }
+        public static bool quitRequested { get; internal set; }
         public static void Quit() => quitRequested = true;
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
         static string Created(string path) { Directory.CreateDirectory(path); return path; }
