@@ -35,7 +35,8 @@ public static class Screens
         var sounding = ApplicationData.KARAOKECONTROLLER?._allAudioObjects;
         sb.AppendLine($"Дорожки: 1: {ui.track1VolumeSlider.value:0.00}  2: {ui.track2VolumeSlider.value:0.00}  3: {ui.track3VolumeSlider.value:0.00}"
             + (sounding?.Count > 0 ? "  (звучат: " + string.Join("  ", sounding.Select(a => $"{a.volume:0.00}")) + ")" : ""));
-        sb.AppendLine($"Видеофон: {Row("videophone-stop-btn", "videophone-loop-btn", "videophone-next-btn", "videophone-mute-btn")} громкость {ui.videoPhoneSliderVolume.value:0.00}");
+        sb.AppendLine($"Видеофон: {Row("videophone-stop-btn", "videophone-loop-btn", "videophone-next-btn", "videophone-mute-btn")} громкость {ui.videoPhoneSliderVolume.value:0.00}"
+            + $" режим {ui.root.Q<UButton>("videophone-loop-btn").style.backgroundImage.value.texture?.name}  {Background(ui)}");
         sb.AppendLine($"Аудиофон: {Row("audiophone-stop-btn", "audiophone-loop-btn", "audiophone-next-btn", "audiophone-mute-btn")} громкость {ui.audioPhoneSliderVolume.value:0.00}");
 
         sb.AppendLine("Экран караоке:");
@@ -66,6 +67,16 @@ public static class Screens
         }
         if (scene.colorPickerCanvas.activeInHierarchy) sb.AppendLine("Палитра: " + Describe(scene, scene.colorPickerCanvas));
         return sb.ToString().TrimEnd();
+    }
+
+    // What the background preview holds: the video with its time, or the picture's size.
+    static string Background(InitUIToolkit ui)
+    {
+        var shown = ui.videoPreview.style.backgroundImage.value;
+        var video = ApplicationData.videoPlayerBackground?.GetComponent<UnityEngine.Video.VideoPlayer>();
+        if (shown.renderTexture != null && video != null)
+            return $"видео {System.IO.Path.GetFileName(video.url)} {video.time:0.0}/{video.length:0.0} с" + (video.isPlaying ? "" : " пауза");
+        return shown.texture != null ? $"картинка {shown.texture.width}x{shown.texture.height}" : "";
     }
 
     static string Mark(UButton b) => "[" + b.text + (b.ClassListContains("active") ? "*" : "") + (b.ClassListContains("error") ? "!" : "") + "]";

@@ -99,6 +99,7 @@ public static class ApplicationData
         {
             return Directory.GetFiles(path, $"*.{ext}", SearchOption.TopDirectoryOnly)
                 .Where(file => string.Equals(Path.GetExtension(file), $".{ext}", StringComparison.OrdinalIgnoreCase))
+                .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
                 .ToList();
         }
         catch (Exception)
