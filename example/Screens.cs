@@ -45,6 +45,7 @@ public static class Screens
         Line(sb, "Строка 2", Sung(scene.line2.text));
         Line(sb, "Отсчёт", scene.countdown.text);
         if (scene.nextTrackGroup.alpha > 0) Line(sb, "Далее", scene.nextTrack.text);
+        if (scene.logo.color.a > 0) Line(sb, "Логотип", string.IsNullOrEmpty(ApplicationData.logo) ? "(картинка не выбрана)" : System.IO.Path.GetFileName(ApplicationData.logo));
         if (scene.marqueeGroup.alpha > 0) Line(sb, "Бегущая строка", scene.marqueeText.text);
         if (scene.scoreGroup.alpha > 0) Line(sb, "Баллы", scene.score.text);
 

@@ -159,25 +159,31 @@ public class CollectionTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalTracksCollectionTakesAFolder()
+    public async Task LocalTracksCollectionTakesAFolderAndIsCleanedOfRepeats()
     {
         string folder = Folder("x.vkz");
         Start();
         host.Run("click collection-collection-btn");
         host.Run("click Настройки");
         host.Run("click Коллекции");
-        host.Run("pick " + folder);
-        host.Run("click AddFolderKaraoke");
+        for (int i = 0; i < 2; i++)
+        {
+            host.Run("pick " + folder);
+            host.Run("click AddFolderKaraoke");
+            host.Wait(0.3f);
+        }
+        Assert.Contains("Коллекция (2):\n    1. x  ☆\n    2. x  ☆", host.Run("screen").ReplaceLineEndings("\n"));
+        host.Run("click CleanDuplicateKaraoke");
         host.Wait(0.3f);
 
-        Assert.Contains("1. x  ☆", host.Run("screen"));
+        Assert.Contains("Коллекция (1):\n    1. x  ☆\n[", host.Run("screen").ReplaceLineEndings("\n"));
         Assert.Equal(new[] { ("x", Path.Combine(folder, "x.vkz")) }, await PlaylistStatic.GetTracksAsync("Tracks"));
     }
 
     [Fact]
     public async Task FavouriteStarAndCollectionsComeBackAfterRestart()
     {
-        await new Playlist("Песни", Folder("a.vkz")).InitializePlaylistAsync();
+        await new Playlist("Песни", Folder("Dr. Who.vkz")).InitializePlaylistAsync();
         await new Playlist("Пустая").InitializePlaylistAsync();
         Start();
         host.Run("click Песни");
@@ -189,7 +195,13 @@ public class CollectionTests : IDisposable
 
         string screen = host.Run("screen");
         Assert.Contains("Вкладки: Коллекция Песни [Избранное] Пустая +", screen);
-        Assert.Contains("1. a  ★", screen);
+        Assert.Contains("1. Dr. Who  ★", screen);
+
+        host.Run("click Песни");
+        host.Run("click collection 1");
+        host.Run("key F3");
+        host.Run("click collection-favoutite-btn");
+        Assert.Contains("Коллекция (0):", host.Run("screen"));
     }
 
     [Fact]

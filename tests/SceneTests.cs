@@ -34,8 +34,9 @@ public class SceneTests : IDisposable
         File.WriteAllText(Path.Combine(tracks, "Song.vkz"), "");
         File.WriteAllText(Path.Combine(tracks, "Duet·Two.vkz"), "");
 
-        string first = RunProgram($"wait 1\nscreen\ndrop collection {tracks}\nwait 1\nclick settings-btn\ntype fontSize 64\nquit\n");
-        string second = RunProgram("wait 1\nscreen\nclick settings-btn\nscreen\nquit\n");
+        string first = RunProgram($"wait 1\nscreen\ndrop collection {tracks}\nwait 1\nclick settings-btn\ntype fontSize 64\n"
+            + "click Логотип\nclick logoToggleCoffee\ntype marquee Караоке-бар\nquit\n");
+        string second = RunProgram("wait 1\nscreen\nclick settings-btn\nscreen\nclick Логотип\nscreen\nquit\n");
 
         Assert.Contains("Окно: Добро пожаловать в Vocalise 0.114TALMERIO", first);
         Assert.DoesNotContain("Добро пожаловать", second);
@@ -46,6 +47,8 @@ public class SceneTests : IDisposable
         Assert.Contains(". Song  ★\n", second);
         Assert.Contains("Плейлист (0):", second);
         Assert.Contains("Размер шрифта (fontSize): «64»", second);
+        Assert.Contains("[x] Логотип в перерыве (logoToggleCoffee)", second);
+        Assert.Contains("Бегущая строка (marquee): «Караоке-бар»", second);
     }
 
     string Settings(string tab)

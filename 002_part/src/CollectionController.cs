@@ -156,6 +156,8 @@ public class CollectionController : MonoBehaviour
         try
         {
             await RemoveDuplicatePathsAsync("Tracks");
+            _allTracksCollection.list.Clear();
+            _allTracksCollection.list.AddRange(await SQL.PlaylistStatic.GetTracksAsync("Tracks"));
             ApplicationData.StringInfo.text = "Удаление повторов выполненно успешно!";
         }
         catch
@@ -613,9 +615,7 @@ public class CollectionController : MonoBehaviour
             item.Q<Label>("online-label").text = "";
         }
         
-        // Favourites are stored by name without extension, so the name is stripped the same way
-        // before the lookup. Without this, a name ending in ".vkz" would never show the star.
-        if (_allTracksFavourite.list.Contains((Path.GetFileNameWithoutExtension(tuple.name), tuple.path))) //is favourite
+        if (_allTracksFavourite.list.Contains((tuple.name, tuple.path))) //is favourite
         {
             item.Q<Label>("favourite-label").text = "★";
             item.Q<Label>("favourite-label").AddToClassList("fav");
@@ -685,7 +685,7 @@ public class CollectionController : MonoBehaviour
 
         item.Q<Label>("name-label").text = tuple.name;
         var favouriteLabel = item.Q<Label>("favourite-label");
-        if (_allTracksFavourite.list.Contains((Path.GetFileNameWithoutExtension(tuple.name), tuple.path))) //is favourite
+        if (_allTracksFavourite.list.Contains((tuple.name, tuple.path))) //is favourite
         {
             favouriteLabel.text = "★";
             favouriteLabel.AddToClassList("fav");

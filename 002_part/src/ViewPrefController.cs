@@ -508,7 +508,7 @@ public class ViewPrefController : MonoBehaviour
 		logoImage.color =
 			ApplicationData.logoToggle ? new Color(1, 1, 1, 1) : new Color(0, 0, 0, 0);
 		ApplicationData.logoCoffeeBreakeToggle = false;
-		PlayerPrefsHelper.SetBool("logoToggleCoffeeBreake", ApplicationData.logoCoffeeBreakeToggle);
+		PlayerPrefsHelper.SetBool("logoCoffeeBreakeToggle", ApplicationData.logoCoffeeBreakeToggle);
 		PlayerPrefs.Save();
 	}
 	
@@ -601,6 +601,22 @@ public class ViewPrefController : MonoBehaviour
 		PlayerPrefsHelper.SetBool("marqueeToggle", ApplicationData.marqueeToggle);
 		PlayerPrefs.Save();
 		SetToggleValue(marqueeToggle, ApplicationData.marqueeToggle);
+	}
+
+	public void logoToggleCoffeeChoose()
+	{
+		ApplicationData.logoCoffeeBreakeToggle = logoToggleCoffee.isOn;
+		PlayerPrefsHelper.SetBool("logoCoffeeBreakeToggle", ApplicationData.logoCoffeeBreakeToggle);
+		PlayerPrefs.Save();
+		// Like the break ticker: hidden during a track, shown between tracks.
+		logoImage.color = ApplicationData.logoCoffeeBreakeToggle && !ApplicationData.KARAOKECONTROLLER.isPlaying
+			? new Color(1, 1, 1, 1)
+			: new Color(0, 0, 0, 0);
+
+		ApplicationData.logoToggle = false;
+		PlayerPrefsHelper.SetBool("logoToggle", ApplicationData.logoToggle);
+		PlayerPrefs.Save();
+		SetToggleValue(logoToggle, ApplicationData.logoToggle);
 	}
 
 	public void doubleClickStartTracksToggleChoose()
@@ -796,6 +812,7 @@ public class ViewPrefController : MonoBehaviour
 		ApplicationData.marquee =
 			PlayerPrefs.HasKey("marquee") ? PlayerPrefs.GetString("marquee") : "КАРАОКЕ TALMERIO.RU";
 		marqueeTMP.text = ApplicationData.marquee;
+		marquee.text = ApplicationData.marquee;
 		ApplicationData.marqueeToggle = PlayerPrefs.HasKey("marqueeToggle")
 			? PlayerPrefsHelper.GetBool("marqueeToggle", false)
 			: true;
