@@ -116,6 +116,7 @@ public sealed class Host
             case "key": Key(arg); return "";
             case "click": Click(arg, 1, 0); break;
             case "dblclick": Click(arg, 2, 0); break;
+            case "drag": Drag(arg); break;
             case "rclick": Click(arg, 1, 1); break;
             case "type": Type(arg); break;
             case "drop": Drop(arg); break;
@@ -136,7 +137,7 @@ public sealed class Host
             .Select(k => Enum.TryParse<KeyCode>(k, true, out var code) ? code : throw new HostError("Нет такой клавиши: " + k)).ToArray();
         if (keys.Length == 0) throw new HostError("key <KeyCode>[+<KeyCode>]");
         Input.Press(keys);
-        Step(2);
+        Step(keys.Length + 1);
     }
 
     // "collection 3" / "playlist 1": a row (counted from 1) of the list; otherwise a UI Toolkit element or a uGUI object
@@ -147,7 +148,14 @@ public sealed class Host
         if (scene.Element(arg) is VisualElement ve) { Press(ve, clicks, button); return; }
         var go = scene.Object(arg) ?? throw new HostError("Не найдено: " + arg);
         for (int i = 0; i < clicks; i++)
-            foreach (var h in go.GetComponents<IPointerClickHandler>()) h.OnPointerClick(new PointerEventData(EventSystem.current) { position = Center(go) });
+            foreach (var h in go.GetComponents<IPointerClickHandler>()) Guard(() => h.OnPointerClick(new PointerEventData(EventSystem.current) { position = Center(go) }));
+    }
+
+    // A handler that throws is logged and the program goes on, as Unity's event system does.
+    static void Guard(Action handler)
+    {
+        try { handler(); }
+        catch (Exception e) { Debug.LogException(e); }
     }
 
     VisualElement Row(string arg)
@@ -196,14 +204,15 @@ public sealed class Host
         {
             input.Select();
             input.text = text;
-            input.onEndEdit.Invoke(text);
+            Guard(() => input.onEndEdit.Invoke(text));
         }
         else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown dd)
         {
             int i = dd.options.FindIndex(o => o.text == text);
-            dd.value = i >= 0 ? i : int.TryParse(text, out var n) ? n : throw new HostError("Нет такого пункта: " + text);
+            int value = i >= 0 ? i : int.TryParse(text, out var n) ? n : throw new HostError("Нет такого пункта: " + text);
+            Guard(() => dd.value = value);
         }
-        else if (go.GetComponent<USlider>() is USlider sl) sl.value = ParseFloat(text);
+        else if (go.GetComponent<USlider>() is USlider sl) { float value = ParseFloat(text); Guard(() => sl.value = value); }
         else throw new HostError("Не поле ввода: " + name);
     }
 
@@ -214,7 +223,7 @@ public sealed class Host
         var list = p[0] switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => null };
         if (list == null || p.Length < 2) throw new HostError("drop <collection|playlist> <путь>");
         var at = list.worldBound.center;
-        B83.Win32.UnityDragAndDropHook.Drop(new List<string> { p[1] }, (int)at.x, (int)at.y);
+        Guard(() => B83.Win32.UnityDragAndDropHook.Drop(new List<string> { p[1] }, (int)at.x, (int)at.y));
     }
 
     void Color(string arg)
@@ -224,7 +233,80 @@ public sealed class Host
         if (v.Any(x => x > 1)) v = v.Select(x => x / 255f).ToArray();
         var picker = UnityEngine.Object.FindObjectsByType<FlexibleColorPicker>(FindObjectsSortMode.None).FirstOrDefault()
             ?? throw new HostError("Палитра не открыта");
-        picker.color = new Color(v[0], v[1], v[2], 1f);
+        Guard(() => picker.color = new Color(v[0], v[1], v[2], 1f));
+    }
+
+    const int DragMoves = 5;
+
+    // drag <from> <to> | drag <from> <dx> <dy> (pixels, dy down): the left button goes down on the source, the mouse
+    // moves there in several frames and the button is let go over the target. A row ("collection 2") or UI Toolkit
+    // element gets pointer and mouse events (to the element under the mouse, or to the one holding the capture);
+    // a uGUI object's nearest drag handlers get begin, drag and end.
+    void Drag(string arg)
+    {
+        var w = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        int n = w.Length > 1 && w[0] is "collection" or "playlist" && int.TryParse(w[1], out _) ? 2 : 1;
+        if (w.Length <= n) throw new HostError("drag <откуда> <куда> | drag <откуда> <dx> <dy>");
+        string from = string.Join(" ", w.Take(n)), to = string.Join(" ", w.Skip(n));
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        Vector2? offset = w.Length == n + 2 && float.TryParse(w[n], culture, out var dx) && float.TryParse(w[n + 1], culture, out var dy)
+            ? new Vector2(dx, dy) : null;
+        Input.SetMouseButton(0, true);
+        try
+        {
+            if ((Row(from) ?? scene.Element(from)) is VisualElement ve) DragElement(ve, offset, to);
+            else DragObject(scene.Object(from) ?? throw new HostError("Не найдено: " + from), offset, to);
+        }
+        finally { Input.SetMouseButton(0, false); }
+    }
+
+    VisualElement Target(string to) => Row(to) ?? (to switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => scene.Element(to) })
+        ?? throw new HostError("Не найдено: " + to);
+
+    void DragElement(VisualElement source, Vector2? offset, string to)
+    {
+        var start = source.worldBound.center;
+        var target = offset == null ? Target(to) : null;
+        var end = target?.worldBound.center ?? start + offset.Value;
+        source.SendEvent(new PointerDownEvent { position = start });
+        source.SendEvent(new MouseDownEvent { mousePosition = start });
+        Step();
+        for (int i = 1; i <= DragMoves; i++)
+        {
+            var at = start + (end - start) * ((float)i / DragMoves);
+            var under = Pick(scene.ui.root, at) ?? scene.ui.root;
+            under.SendEvent(new PointerMoveEvent { position = at });
+            under.SendEvent(new MouseMoveEvent { mousePosition = at });
+            Step();
+        }
+        var over = target ?? Pick(scene.ui.root, end) ?? scene.ui.root;
+        over.SendEvent(new PointerUpEvent { position = end });
+        over.SendEvent(new MouseUpEvent { mousePosition = end });
+    }
+
+    // The element a press at the point reaches: the last drawn (deepest, last child) shown one whose rectangle holds it.
+    static VisualElement Pick(VisualElement e, Vector2 at)
+    {
+        if (e.style.display.value == DisplayStyle.None || !e.worldBound.Contains(at)) return null;
+        foreach (var c in e.Children().Reverse()) if (Pick(c, at) is VisualElement hit) return hit;
+        return e.pickingMode == PickingMode.Ignore ? null : e;
+    }
+
+    void DragObject(GameObject source, Vector2? offset, string to)
+    {
+        var start = Center(source);
+        var end = offset is Vector2 d ? start + new Vector2(d.x, -d.y) : Center(scene.Object(to) ?? throw new HostError("Не найдено: " + to));
+        T[] On<T>() => (source.transform.GetComponentInParent<T>() as Component)?.gameObject.GetComponents<T>() ?? Array.Empty<T>();
+        var data = new PointerEventData(EventSystem.current) { position = start };
+        Step();
+        foreach (var h in On<IBeginDragHandler>()) Guard(() => h.OnBeginDrag(data));
+        for (int i = 1; i <= DragMoves; i++)
+        {
+            data.position = start + (end - start) * ((float)i / DragMoves);
+            foreach (var h in On<IDragHandler>()) Guard(() => h.OnDrag(data));
+            Step();
+        }
+        foreach (var h in On<IEndDragHandler>()) Guard(() => h.OnEndDrag(data));
     }
 
     string Help() => string.Join("\n",
@@ -236,6 +318,9 @@ public sealed class Host
         "  type <поле> <текст>             ввести текст в поле (ввод завершается), выбрать пункт списка, задать ползунок",
         "  pick <путь>                     ответ следующего окна выбора файла или папки",
         "  drop <collection|playlist> <путь> перетащить файл или папку на список",
+        "  drag <откуда> <куда>            перетащить мышью: строку (collection 2) в список или строку (playlist),",
+        "  drag <откуда> <dx> <dy>         элемент окна или настроек на dx, dy пикселей (dy вниз): ResizerBtwPanels,",
+        "                                  ResizerBtwPreview, ResizerBtwLists, Divider, MovingPanel (окно сообщения)",
         "  color <r> <g> <b>               выбрать цвет в открытой палитре",
         "  wait <секунды>                  подождать",
         "  screen                          показать экран",

@@ -1,5 +1,5 @@
 // The `screen` command: the window as text — status bar, buttons (* = active), collection tabs ([selected]), search,
-// both lists with their marks, karaoke controls, the karaoke picture, then whatever uGUI is open (dialogs, menus, forms,
+// both lists with their marks, karaoke controls, the sizes the resizers and the divider set, the karaoke picture, then whatever uGUI is open (dialogs, menus, forms,
 // password, remote, settings, colour picker).
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +39,10 @@ public static class Screens
             + $" режим {ui.root.Q<UButton>("videophone-loop-btn").style.backgroundImage.value.texture?.name}  {Background(ui)}");
         sb.AppendLine($"Аудиофон: {Row("audiophone-stop-btn", "audiophone-loop-btn", "audiophone-next-btn", "audiophone-mute-btn")} громкость {ui.audioPhoneSliderVolume.value:0.00}");
 
+        string L(StyleLength l) => l.value.unit == LengthUnit.Percent ? $"{l.value.value:0.#}%" : $"{l.value.value:0}px";
+        var texture = scene.toCanvas._renderTexture;
+        sb.AppendLine($"Размеры: правая панель {L(ui.leftPanel.style.width)}, превью от {L(ui.preview.style.minHeight)}, "
+            + $"плейлист {L(ui.collectionPanel.style.height)}, интерфейс {texture?.width}x{texture?.height}");
         sb.AppendLine("Экран караоке:");
         Line(sb, "Название", scene.title.text);
         Line(sb, "Строка 1", Sung(scene.line1.text));
@@ -54,7 +58,7 @@ public static class Screens
             if (!Scene.Visible(t.gameObject)) continue;
             string head = t.GetComponent<Dialog>() ? "Окно" : t.GetComponent<PrefabContextMenu>() ? "Меню"
                 : t.GetComponent<AddExtCollectionFromPrefab>() ? "Новая коллекция" : "Перетаскивание";
-            sb.AppendLine(head + ": " + Describe(scene, t.gameObject));
+            sb.AppendLine(head + ": " + Describe(scene, t.gameObject) + $"  (на экране в точке {t.position.x:0}, {t.position.y:0})");
         }
         if (Scene.Visible(scene.passwordCanvas.gameObject)) sb.AppendLine("Пароль настроек: " + Describe(scene, scene.passwordCanvas.gameObject));
         if (Scene.Visible(scene.remoteCanvas.gameObject)) sb.AppendLine("Пульт: " + Describe(scene, scene.remoteCanvas.gameObject));

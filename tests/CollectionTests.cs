@@ -147,6 +147,17 @@ public class CollectionTests : IDisposable
     }
 
     [Fact]
+    public async Task RowDraggedOntoTheQueueIsQueued()
+    {
+        await new Playlist("Песни", Folder("a.vkz", "b.vkz")).InitializePlaylistAsync();
+        Start();
+        host.Run("drag collection 2 playlist");
+        host.Run("drag collection 1 collection");
+
+        Assert.Contains("Плейлист (1):\n    1. b  ☆\n", host.Run("screen").ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public async Task DuplicateNameIsRefusedAndTheStoredCollectionKept()
     {
         Start();

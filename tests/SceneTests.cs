@@ -102,6 +102,22 @@ public class SceneTests : IDisposable
     }
 
     [Fact]
+    public void RecordedCombinationActsAndComesBackAfterRestart()
+    {
+        Settings("Клавиши");
+        host.Run("click Alpha1 + RightControl");
+        host.Run("key LeftControl+F");
+        host.Run("click closeSettings");
+        host.Run("key RightControl+Alpha1");
+        Assert.Contains("Вкладки: Коллекция [+] Избранное", host.Run("screen"));
+        host.Run("key F+LeftControl");
+        Assert.Contains("Вкладки: Коллекция + [Избранное]", host.Run("screen"));
+        host.Quit();
+
+        Assert.Contains("  Избранное [LeftControl + F]\n", Settings("Клавиши").ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void WrongAdminPasswordKeepsSettingsClosed()
     {
         Directory.CreateDirectory(Path.Combine(dir, "Persistent"));

@@ -109,14 +109,26 @@ namespace UnityEngine.UIElements
 
         // Sends an event to this element (the target) and then up through its ancestors until stopped.
         // Mouse and pointer events go to the element holding the mouse capture, skip disabled elements,
-        // and a press focuses the nearest focusable element.
+        // and a press focuses the nearest focusable element. An event sent while another is dispatched
+        // waits in a queue until that one ends, as Unity's dispatcher does.
+        [ThreadStatic] static Queue<(VisualElement target, EventBase e)> queued;
+        [ThreadStatic] static bool dispatching;
         public void SendEvent(EventBase e)
+        {
+            (queued ??= new()).Enqueue((this, e));
+            if (dispatching) return;
+            dispatching = true;
+            try { while (queued.TryDequeue(out var next)) next.target.Dispatch(next.e); }
+            finally { dispatching = false; }
+        }
+
+        void Dispatch(EventBase e)
         {
             bool mouse = e is MouseEventBase or PointerEventBase;
             var cap = MouseCaptureController.capturedElement;
             if (mouse && cap != null && !cap.Contains(this))
             {
-                if (cap.Top() == Top()) { cap.SendEvent(e); return; }
+                if (cap.Top() == Top()) { cap.Dispatch(e); return; }
                 MouseCaptureController.ReleaseMouse(cap); // the capturing element has left the tree
             }
             if (mouse) for (var a = this; a != null; a = a.parent) if (!a.enabledSelf) return;

@@ -176,7 +176,8 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new();
         private Transform parentValue;
-        public Vector3 localPosition { get; set; }
+        Vector3 local;
+        public virtual Vector3 localPosition { get => local; set => local = value; }
         public Vector3 position { get => parent == null ? localPosition : parent.position + localPosition; set => localPosition = parent == null ? value : value - parent.position; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
@@ -204,6 +205,9 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
+    // Unity's layout: the rectangle follows the parent's through the anchors (fractions of the parent's rectangle),
+    // sizeDelta (added to the anchors' span) and anchoredPosition (of the pivot from the anchors' point);
+    // offsetMin/offsetMax are the same values seen from the corners. A root's rectangle is its sizeDelta.
     public class RectTransform : Transform
     {
         public Vector2 anchoredPosition { get; set; }
@@ -211,9 +215,31 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Scale(sizeDelta, pivot);
+            set { var max = offsetMax; sizeDelta = max - value; anchoredPosition = value + Scale(sizeDelta, pivot); }
+        }
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Scale(sizeDelta, Vector2.one - pivot);
+            set { var min = offsetMin; sizeDelta = value - min; anchoredPosition = min + Scale(sizeDelta, pivot); }
+        }
+        public Rect rect
+        {
+            get
+            {
+                var size = (parent is RectTransform p ? Scale(p.rect.size, anchorMax - anchorMin) : Vector2.zero) + sizeDelta;
+                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
+            }
+        }
+        public override Vector3 localPosition
+        {
+            get => parent is RectTransform p ? AnchorPoint(p) + anchoredPosition : base.localPosition;
+            set { if (parent is RectTransform p) anchoredPosition = (Vector2)value - AnchorPoint(p); else base.localPosition = value; }
+        }
+        Vector2 AnchorPoint(RectTransform p) { var r = p.rect; return r.min + Scale(r.size, anchorMin + Scale(anchorMax - anchorMin, pivot)); }
+        static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public enum Axis { Horizontal, Vertical }
         public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
         public void GetWorldCorners(Vector3[] corners)

@@ -99,19 +99,28 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new(), down = new(), up = new();
-        static readonly Queue<KeyCode[]> presses = new();
+        static readonly HashSet<KeyCode> held = new(), down = new(), up = new(), buttons = new();
+        static readonly Queue<KeyCode[]> frames = new();
         public static Vector3 mousePosition { get; set; }
 
-        /// <summary>The host's typed keys: pressed together in the next frame, released in the one after.</summary>
-        public static void Press(params KeyCode[] keys) => presses.Enqueue(keys);
-        public static bool pending => presses.Count > 0 || held.Count > 0;
+        /// <summary>The host's typed keys, as a person presses a combination: the first goes down in the next frame,
+        /// each further one a frame later while the earlier stay held; all are released in the frame after the last.</summary>
+        public static void Press(params KeyCode[] keys)
+        {
+            for (int i = 1; i <= keys.Length; i++) frames.Enqueue(keys[..i]);
+            frames.Enqueue(Array.Empty<KeyCode>());
+        }
+        /// <summary>A mouse button the host holds (true) or lets go (false) from the next frame on.</summary>
+        public static void SetMouseButton(int button, bool pressed) { if (pressed) buttons.Add(KeyCode.Mouse0 + button); else buttons.Remove(KeyCode.Mouse0 + button); }
+        public static bool pending => frames.Count > 0 || held.Count > 0;
 
         internal static void NextFrame()
         {
-            down.Clear(); up.Clear();
-            up.UnionWith(held); held.Clear();
-            if (presses.TryDequeue(out var keys)) { held.UnionWith(keys); down.UnionWith(keys); }
+            var now = new HashSet<KeyCode>(frames.TryDequeue(out var keys) ? keys : Array.Empty<KeyCode>());
+            now.UnionWith(buttons);
+            down.Clear(); down.UnionWith(now.Except(held));
+            up.Clear(); up.UnionWith(held.Except(now));
+            held.Clear(); held.UnionWith(now);
         }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
