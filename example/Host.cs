@@ -311,7 +311,7 @@ public sealed class Host
 
     string Help() => string.Join("\n",
         "Команды:",
-        "  key <KeyCode>[+<KeyCode>]       нажать клавиши (например key F5, key RightControl+Alpha1)",
+        "  key <KeyCode>[+<KeyCode>]       нажать клавиши (например key F5, key RightControl+Alpha1: первую держать, затем нажать вторую)",
         "  click <имя|текст>               нажать кнопку окна (UI Toolkit) или настроек (uGUI); click collection <n> / playlist <n> — строка списка",
         "  dblclick <имя> | <список> <n>    двойной щелчок",
         "  rclick <collection|playlist> <n> правый щелчок по строке (контекстное меню); rclick <вкладка> — меню вкладки",
