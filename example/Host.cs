@@ -127,9 +127,12 @@ public sealed class Host
         return "";
     }
 
-    static float ParseFloat(string s) =>
-        float.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f)
-            ? f : throw new HostError("Нужно число: " + s);
+    static float ParseFloat(string s) => TryParseFloat(s, out var f) ? f : throw new HostError("Нужно число: " + s);
+    static bool TryParseFloat(string s, out float f) =>
+        float.TryParse(s.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out f);
+
+    // "collection" / "playlist": that list of the window.
+    ListView List(string name) => name switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => null };
 
     void Key(string arg)
     {
@@ -162,7 +165,7 @@ public sealed class Host
     {
         var p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (p.Length != 2 || !int.TryParse(p[1], out int n)) return null;
-        var list = p[0] switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => null };
+        var list = List(p[0]);
         if (list == null) return null;
         return n >= 1 && n <= list.childCount ? list.ElementAt(n - 1) : throw new HostError("Нет строки " + n + " (строк: " + list.childCount + ")");
     }
@@ -220,7 +223,7 @@ public sealed class Host
     void Drop(string arg)
     {
         var p = arg.Split(' ', 2);
-        var list = p[0] switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => null };
+        var list = List(p[0]);
         if (list == null || p.Length < 2) throw new HostError("drop <collection|playlist> <путь>");
         var at = list.worldBound.center;
         Guard(() => B83.Win32.UnityDragAndDropHook.Drop(new List<string> { p[1] }, (int)at.x, (int)at.y));
@@ -248,8 +251,7 @@ public sealed class Host
         int n = w.Length > 1 && w[0] is "collection" or "playlist" && int.TryParse(w[1], out _) ? 2 : 1;
         if (w.Length <= n) throw new HostError("drag <откуда> <куда> | drag <откуда> <dx> <dy>");
         string from = string.Join(" ", w.Take(n)), to = string.Join(" ", w.Skip(n));
-        var culture = System.Globalization.CultureInfo.InvariantCulture;
-        Vector2? offset = w.Length == n + 2 && float.TryParse(w[n], culture, out var dx) && float.TryParse(w[n + 1], culture, out var dy)
+        Vector2? offset = w.Length == n + 2 && TryParseFloat(w[n], out var dx) && TryParseFloat(w[n + 1], out var dy)
             ? new Vector2(dx, dy) : null;
         Input.SetMouseButton(0, true);
         try
@@ -260,8 +262,7 @@ public sealed class Host
         finally { Input.SetMouseButton(0, false); }
     }
 
-    VisualElement Target(string to) => Row(to) ?? (to switch { "collection" => scene.ui.collectionList, "playlist" => scene.ui.playlistList, _ => scene.Element(to) })
-        ?? throw new HostError("Не найдено: " + to);
+    VisualElement Target(string to) => Row(to) ?? List(to) ?? scene.Element(to) ?? throw new HostError("Не найдено: " + to);
 
     void DragElement(VisualElement source, Vector2? offset, string to)
     {

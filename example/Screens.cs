@@ -1,6 +1,6 @@
 // The `screen` command: the window as text — status bar, buttons (* = active), collection tabs ([selected]), search,
-// both lists with their marks, karaoke controls, the sizes the resizers and the divider set, the karaoke picture, then whatever uGUI is open (dialogs, menus, forms,
-// password, remote, settings, colour picker).
+// both lists with their marks, karaoke controls, the sizes the resizers and the divider set, the karaoke picture, then
+// whatever uGUI is open (dialogs, menus, forms with their places; password, remote, settings, colour picker).
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
