@@ -110,11 +110,14 @@ public class SceneTests : IDisposable
         host.Run("click closeSettings");
         host.Run("key RightControl+Alpha1");
         Assert.Contains("Вкладки: Коллекция [+] Избранное", host.Run("screen"));
-        host.Run("key F+LeftControl");
+        host.Run("key LeftControl+F");
         Assert.Contains("Вкладки: Коллекция + [Избранное]", host.Run("screen"));
         host.Quit();
 
-        Assert.Contains("  Избранное [LeftControl + F]\n", Settings("Клавиши").ReplaceLineEndings("\n"));
+        Assert.Contains("  Избранное [F + LeftControl]\n", Settings("Клавиши").ReplaceLineEndings("\n"));
+        host.Run("click closeSettings");
+        host.Run("key LeftControl+F");
+        Assert.Contains("Вкладки: Коллекция + [Избранное]", host.Run("screen"));
     }
 
     [Fact]

@@ -115,11 +115,11 @@ public class HotkeyManager : MonoBehaviour
                 // empty recording from overwriting the binding with KeyCode.None.
                 if (firstKey.HasValue || secondKey.HasValue)
                 {
-                    // The first key pressed becomes primaryKey and the second becomes
-                    // alternateKey. With a single key, alternateKey becomes KeyCode.None, the
-                    // default of KeyCode.
-                    currentHotkey.primaryKey = firstKey.GetValueOrDefault(); //Присваиваем найденные клавиши
-                    currentHotkey.alternateKey = secondKey.GetValueOrDefault();
+                    // With two keys, the key pressed second becomes primaryKey and the first one,
+                    // held as the modifier, becomes alternateKey. With a single key, it becomes
+                    // primaryKey and alternateKey becomes KeyCode.None, the default of KeyCode.
+                    currentHotkey.primaryKey = secondKey ?? firstKey.GetValueOrDefault(); //Присваиваем найденные клавиши
+                    currentHotkey.alternateKey = secondKey.HasValue ? firstKey.GetValueOrDefault() : KeyCode.None;
                     ApplicationData.StringInfo.text = "Успешно";
                     // The values are copied into currentHotkey before ResetRecording nulls that
                     // reference, so the save below still writes the new keys.
