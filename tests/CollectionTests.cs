@@ -57,13 +57,6 @@ public class CollectionTests : IDisposable
         return folder;
     }
 
-    // Database work runs in the background: the host steps on until it is done.
-    void Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++)
-            host.Wait(0.1f);
-    }
-
     static string Env(string name, string value) => Environment.GetEnvironmentVariable(name) ?? value;
 
     [Fact]
@@ -188,11 +181,11 @@ public class CollectionTests : IDisposable
         {
             host.Run("pick " + folder);
             host.Run("click AddFolderKaraoke");
-            Until(() => PlaylistStatic.GetTracksAsync("Tracks").Result.Count == i + 1 && host.scene.ui.statusbarBtn.text == "Ready");
+            KaraokeTests.Until(host, () => PlaylistStatic.GetTracksAsync("Tracks").Result.Count == i + 1 && host.scene.ui.statusbarBtn.text == "Ready");
         }
         Assert.Contains("Коллекция (2):\n    1. x  ☆\n    2. x  ☆", host.Run("screen").ReplaceLineEndings("\n"));
         host.Run("click CleanDuplicateKaraoke");
-        Until(() => host.scene.ui.statusbarBtn.text == "Удаление повторов выполненно успешно!");
+        KaraokeTests.Until(host, () => host.scene.ui.statusbarBtn.text == "Удаление повторов выполненно успешно!");
 
         Assert.Contains("Коллекция (1):\n    1. x  ☆\n[", host.Run("screen").ReplaceLineEndings("\n"));
         Assert.Equal(new[] { ("x", Path.Combine(folder, "x.vkz")) }, await PlaylistStatic.GetTracksAsync("Tracks"));

@@ -51,7 +51,8 @@ public class KaraokeTests : IDisposable
         return path;
     }
 
-    void Until(Func<bool> done)
+    // Also for the other tests' background work (CollectionTests).
+    internal static void Until(Host host, Func<bool> done)
     {
         for (int i = 0; i < 500 && !done(); i++)
         {
@@ -72,7 +73,7 @@ public class KaraokeTests : IDisposable
     void Play(string path)
     {
         Run("pick " + path, "click karaoke-openfile-btn");
-        Until(() => Kar.isPlaying && Kar.currentTitle == Path.GetFileNameWithoutExtension(path));
+        Until(host, () => Kar.isPlaying && Kar.currentTitle == Path.GetFileNameWithoutExtension(path));
     }
 
     float Time0 => Kar._allAudioObjects[0].time;
@@ -82,9 +83,9 @@ public class KaraokeTests : IDisposable
     {
         Start();
         Run("click settings-btn", "type hideTittleDelayDropDown 1 сек", "click closeSettings", "drop collection " + Vkz("Artist = Song"));
-        Until(() => host.scene.ui.collectionList.childCount == 1);
+        Until(host, () => host.scene.ui.collectionList.childCount == 1);
         Run("click collection 1", "key Return");
-        Until(() => Kar.isPlaying);
+        Until(host, () => Kar.isPlaying);
         host.Wait(3);
 
         Assert.Equal("Название: Artist - Song", Screen("Название"));
@@ -94,7 +95,7 @@ public class KaraokeTests : IDisposable
         Assert.Equal(2, Kar._allAudioObjects.Count);
         Assert.InRange(Kar.timeRemaningSec, 6.9f, 7.1f);
         Assert.Equal(0f, host.scene.title.transform.parent.GetComponent<CanvasGroup>().alpha);
-        Until(() => Directory.GetFiles(Path.Combine(dir, "Persistent", "PlayLogs")).Any(f => File.ReadAllText(f).Contains("Artist - Song")));
+        Until(host, () => Directory.GetFiles(Path.Combine(dir, "Persistent", "PlayLogs")).Any(f => File.ReadAllText(f).Contains("Artist - Song")));
     }
 
     [Fact]
@@ -121,7 +122,7 @@ public class KaraokeTests : IDisposable
         string music = Directory.CreateDirectory(Path.Combine(dir, "music")).FullName;
         File.WriteAllBytes(Path.Combine(music, "a.mp3"), Mp3(30));
         Run("click settings-btn", "click tabBackgroundTab", "pick " + music, "click audioPhoneFolderChoose");
-        Until(() => ApplicationData.audioPhoneFolder == music);
+        Until(host, () => ApplicationData.audioPhoneFolder == music);
         Run("click audioPhoneToggleCoffee", "click closeSettings");
         var musicMuted = () => host.scene.ui.audiophoneMuteBtn.ClassListContains("active");
         Assert.False(musicMuted());
@@ -189,16 +190,16 @@ public class KaraokeTests : IDisposable
         Run("click settings-btn", "type playlistDelay 2", "click tabScoreTab", "type modeScoreTMP Как введено", "type scorePointsTMP 87",
             "click tabLogoTab", "click marqueeToggleCoffee", "click closeSettings",
             "drop playlist " + Vkz("First", seconds: 2), "drop playlist " + Vkz("Second", seconds: 2));
-        Until(() => host.scene.ui.playlistList.childCount == 2);
+        Until(host, () => host.scene.ui.playlistList.childCount == 2);
         Run("click playlist-start-btn");
-        Until(() => Kar.isPlaying);
+        Until(host, () => Kar.isPlaying);
         Assert.Equal((0f, 1), (host.scene.marqueeGroup.alpha, host.scene.ui.playlistList.childCount));
 
         host.Wait(2.2f);
         Assert.False(Kar.isPlaying);
         Assert.Equal("Баллы: 87 баллов", Screen("Баллы"));
         Assert.Equal(1f, host.scene.marqueeGroup.alpha);
-        Until(() => Kar.isPlaying);
+        Until(host, () => Kar.isPlaying);
         Assert.Equal("Second", Kar.currentTitle);
     }
 
@@ -214,7 +215,7 @@ public class KaraokeTests : IDisposable
                      (Path.Combine(dir, "gone.vkz"), "Файл не найден: " + Path.Combine(dir, "gone.vkz")) })
         {
             Run("pick " + path, "click karaoke-openfile-btn");
-            Until(() => host.scene.ui.statusbarBtn.text == status);
+            Until(host, () => host.scene.ui.statusbarBtn.text == status);
             Assert.Equal("Song", Kar.currentTitle);
             Assert.True(Kar._allAudioObjects[0].isPlaying);
         }
@@ -230,15 +231,15 @@ public class KaraokeTests : IDisposable
         await web.InitializePlaylistAsync();
         Start();
         Run("click Web");
-        Until(() => host.scene.ui.collectionList.childCount == 1);
+        Until(host, () => host.scene.ui.collectionList.childCount == 1);
         Assert.Contains("⇓", host.Run("screen"));
 
         Run("rclick collection 1", "click Скачать");
         string local = Path.Combine(ApplicationData.basePath, "Web Song.vkz");
-        Until(() => Kar.errorMessage == null && File.Exists(local) && !host.Run("screen").Contains("⇓"));
-        Until(() => PlaylistStatic.GetTracksAsync("Web").Result.SequenceEqual(new[] { ("Web Song", local) }));
+        Until(host, () => Kar.errorMessage == null && File.Exists(local) && !host.Run("screen").Contains("⇓"));
+        Until(host, () => PlaylistStatic.GetTracksAsync("Web").Result.SequenceEqual(new[] { ("Web Song", local) }));
         Run("click collection 1", "key Return");
-        Until(() => Kar.isPlaying && Kar.currentTitle == "Web Song");
+        Until(host, () => Kar.isPlaying && Kar.currentTitle == "Web Song");
     }
 
     [Fact]
@@ -252,11 +253,11 @@ public class KaraokeTests : IDisposable
         await sftp.InitializePlaylistAsync();
         Start();
         Run("click Sftp");
-        Until(() => host.scene.ui.collectionList.childCount == 1);
+        Until(host, () => host.scene.ui.collectionList.childCount == 1);
 
         Run("click collection 1", "key Return");
-        Until(() => Kar.isPlaying && Kar.currentTitle == "Sftp Song");
+        Until(host, () => Kar.isPlaying && Kar.currentTitle == "Sftp Song");
         string local = Path.Combine(ApplicationData.basePath, "Sftp Song.vkz");
-        Until(() => PlaylistStatic.GetTracksAsync("Sftp").Result.SequenceEqual(new[] { ("Sftp Song", local) }));
+        Until(host, () => PlaylistStatic.GetTracksAsync("Sftp").Result.SequenceEqual(new[] { ("Sftp Song", local) }));
     }
 }
