@@ -8,8 +8,7 @@ public class UpdaterTests
 {
     static (int code, string output) RunUpdater(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Updater.dll"));
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Updater")) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         foreach (var a in args) start.ArgumentList.Add(a);
         using var process = Process.Start(start);
         string output = process.StandardOutput.ReadToEnd();
@@ -32,6 +31,8 @@ public class UpdaterTests
         string source = Directory.CreateDirectory(Path.Combine(root, "source", "data", "nested")).Parent.Parent.FullName;
         File.WriteAllText(Path.Combine(source, "readme.txt"), "new");
         File.WriteAllText(Path.Combine(source, "data", "nested", "track.txt"), "nested");
+        // the package holds this very Updater, as it does when the self-updated one is started again on it
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Updater"), Path.Combine(source, "Updater"));
         string zip = Path.Combine(root, "update.zip");
         ZipFile.CreateFromDirectory(source, zip);
         string target = Directory.CreateDirectory(Path.Combine(root, "target")).FullName;

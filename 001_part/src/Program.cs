@@ -38,11 +38,11 @@ class Program
             Directory.CreateDirectory(tempExtractPath);
             ZipFile.ExtractToDirectory(updateZip, tempExtractPath, true);
 
-            // Check if Updater.exe is in the update
+            // Check if a different Updater.exe is in the update (the relaunched new one finds itself and goes on)
             string currentExePath = Process.GetCurrentProcess().MainModule.FileName;
             string newExePath = Path.Combine(tempExtractPath, Path.GetFileName(currentExePath));
 
-            if (File.Exists(newExePath))
+            if (File.Exists(newExePath) && !File.ReadAllBytes(newExePath).SequenceEqual(File.ReadAllBytes(currentExePath)))
             {
                 Console.WriteLine("Found new Updater version, performing self-update...");
                 
@@ -61,7 +61,8 @@ class Program
             }
 
             // Copy files recursively if no self-update is needed
-            CopyFilesRecursively(tempExtractPath, targetDir);
+            if (!CopyFilesRecursively(tempExtractPath, targetDir))
+                throw new IOException("Some files could not be copied, the update package is kept");
 
             // Cleanup
             Directory.Delete(tempExtractPath, true);
@@ -89,6 +90,7 @@ timeout /t 1 /nobreak > nul
 del ""{EscapeForBatch(currentExePath)}""
 copy ""{EscapeForBatch(newExePath)}"" ""{EscapeForBatch(currentExePath)}""
 call ""{EscapeForBatch(currentExePath)}"" ""{EscapeForBatch(updateZip)}"" ""{EscapeForBatch(targetDir)}""
+rmdir /s /q ""{EscapeForBatch(tempPath)}""
 del ""{EscapeForBatch(scriptPath)}""
 ";
         File.WriteAllText(scriptPath, script);
@@ -110,8 +112,9 @@ del ""{EscapeForBatch(scriptPath)}""
         });
     }
 
-    static void CopyFilesRecursively(string sourcePath, string targetPath)
+    static bool CopyFilesRecursively(string sourcePath, string targetPath)
     {
+        bool copiedAll = true;
         // Create all directories
         foreach (string dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))
         {
@@ -130,7 +133,9 @@ del ""{EscapeForBatch(scriptPath)}""
             {
                 // Log the error but continue with other files
                 Console.WriteLine($"Warning: Could not copy {filePath} - {ex.Message}");
+                copiedAll = false;
             }
         }
+        return copiedAll;
     }
 }
