@@ -41,7 +41,7 @@ public class SceneTests : IDisposable
         Assert.Contains("Окно: Добро пожаловать в Vocalise 0.114TALMERIO", first);
         Assert.DoesNotContain("Добро пожаловать", second);
         Assert.Contains("── Статус: Обновление списка треков...", second);
-        Assert.Contains("Вкладки: Коллекция [+] Избранное", second);
+        Assert.Contains("Вкладки: Коллекция [Избранное] +", second);
         Assert.Contains("Коллекция (2):", second);
         Assert.Contains(". Duet·Two  БЭК ★\n", second);
         Assert.Contains(". Song  ★\n", second);
@@ -108,16 +108,18 @@ public class SceneTests : IDisposable
         host.Run("click Alpha1 + RightControl");
         host.Run("key LeftControl+F");
         host.Run("click closeSettings");
+        host.Run("click Коллекция");
         host.Run("key RightControl+Alpha1");
-        Assert.Contains("Вкладки: Коллекция [+] Избранное", host.Run("screen"));
+        Assert.Contains("Вкладки: [Коллекция] Избранное +", host.Run("screen"));
         host.Run("key LeftControl+F");
-        Assert.Contains("Вкладки: Коллекция + [Избранное]", host.Run("screen"));
+        Assert.Contains("Вкладки: Коллекция [Избранное] +", host.Run("screen"));
         host.Quit();
 
         Assert.Contains("  Избранное [F + LeftControl]\n", Settings("Клавиши").ReplaceLineEndings("\n"));
         host.Run("click closeSettings");
+        host.Run("click Коллекция");
         host.Run("key LeftControl+F");
-        Assert.Contains("Вкладки: Коллекция + [Избранное]", host.Run("screen"));
+        Assert.Contains("Вкладки: Коллекция [Избранное] +", host.Run("screen"));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public class AudioPlayerBackground : MonoBehaviour
     public bool isPlaying = false;
     private UnityEngine.Networking.UnityWebRequest currentAudioLoader;
 
-    private int mode = 1; // 0 - авто. 1 - повтор. 2 - рандом
+    private int mode = 2; // 0 - авто. 1 - повтор. 2 - рандом (как флаги в Awake)
 
     [SerializeField]
     private Texture2D loopImage;
@@ -93,7 +93,8 @@ public class AudioPlayerBackground : MonoBehaviour
     }
     private void Update()
     {
-        if (isPlaying && !audioSource.isPlaying && currentAudioLoader == null)
+        // A source paused after a fade is not playing but keeps its track.
+        if (isPlaying && !isPaused && !audioSource.isPlaying && currentAudioLoader == null)
         {
             NextTrack();
         }
@@ -107,6 +108,7 @@ public class AudioPlayerBackground : MonoBehaviour
             return;
         }
 
+        isPlaying = true;
         PlayCurrentTrack();
     }
 
@@ -199,6 +201,7 @@ public class AudioPlayerBackground : MonoBehaviour
                 www.result == UnityEngine.Networking.UnityWebRequest.Result.ProtocolError)
             {
                 Debug.LogError("Ошибка загрузки аудио: " + www.error);
+                currentAudioLoader = null;
                 yield break;
             }
 
@@ -212,9 +215,12 @@ public class AudioPlayerBackground : MonoBehaviour
             if (clip == null || clip.loadState != AudioDataLoadState.Loaded)
             {
                 Debug.LogError("Не удалось загрузить аудиоклип: " + filePath);
+                currentAudioLoader = null;
                 yield break;
             }
 
+            // The clip of the track before was loaded at run time for this source alone.
+            if (audioSource.clip != null) Destroy(audioSource.clip);
             audioSource.clip = clip;
             audioSource.Play();
         }

@@ -89,6 +89,7 @@ public class CollectionController : MonoBehaviour
     {
         _listViewCollection.itemsSource = _allTracksCollection.list;
         _currentCollection = _allTracksCollection;
+        filteredTracks = null;
         _listViewCollection.Rebuild();
     }
     
@@ -101,6 +102,7 @@ public class CollectionController : MonoBehaviour
                 Debug.Log("Переключаюсь на коллекцию: " + nameCollection);
                 _listViewCollection.itemsSource = kl.list;
                 _currentCollection = kl;
+                filteredTracks = null;
                 _listViewCollection.Rebuild();
                 return;
             }
@@ -111,6 +113,7 @@ public class CollectionController : MonoBehaviour
     {
         _listViewCollection.itemsSource = _allTracksFavourite.list;
         _currentCollection = _allTracksFavourite;
+        filteredTracks = null;
         _listViewCollection.Rebuild();
     }
     
@@ -171,8 +174,8 @@ public class CollectionController : MonoBehaviour
     private async void Start()
     {
         // uiScale assumes 96 dpi as the 1:1 panel scale. Screen.dpi can be 0 on some platforms,
-        // which would make ScreenToPanel divide by zero.
-        uiScale = Screen.dpi / 96f;
+        // which would make ScreenToPanel divide by zero, so the scale is 1 there.
+        uiScale = Screen.dpi > 0 ? Screen.dpi / 96f : 1f;
         
         ApplicationData.collectionController = this;
         
@@ -637,8 +640,8 @@ public class CollectionController : MonoBehaviour
     }
 
     /// <summary>
-    /// Writes the new path into whatever list is bound right now, which may be the filtered list
-    /// and not the collection. It then binds the row again so the icons follow the new path.
+    /// Writes the new path into whatever list is bound right now, which may be the filtered list,
+    /// and into the collection as well. It then binds the row again so the icons follow the new path.
     /// </summary>
     public void UpdateItemPath(VisualElement item, string newPath)
     {
@@ -655,6 +658,8 @@ public class CollectionController : MonoBehaviour
         if (_listViewCollection.itemsSource is not List<(string name, string path)> list || index < 0 || index >= list.Count)
             return;
 
+        int collectionIndex = _currentCollection.list.IndexOf((name, oldPath));
+        if (collectionIndex >= 0) _currentCollection.list[collectionIndex] = (name, newPath);
         list[index] = (name, newPath);
         item.userData = (newPath, name, index);
         BindTrackCollectionItem(item, index);
@@ -1079,7 +1084,8 @@ public class CollectionController : MonoBehaviour
         // Кнопка открыть папку с файлом
         buttons[4].onClick.AddListener(() =>
         {
-            OpenFolderAndSelectFile(path);
+            try { OpenFolderAndSelectFile(path); }
+            catch (System.IO.FileNotFoundException) { ApplicationData.StringInfo.text = "Файл не найден: " + path; }
             Destroy(menu);
         });
         // Remote tracks have no local file, so "open folder" is hidden for them and "download" is
@@ -1107,6 +1113,9 @@ public class CollectionController : MonoBehaviour
             AddTrackToFavourite(name, path, item);
             Destroy(menu);
         });
+        // The caption shown follows the track's state when the menu opens.
+        buttons[5].GetComponentInChildren<TextMeshProUGUI>().text = item.Q<Label>("favourite-label").ClassListContains("fav")
+            ? "Убрать из избранного" : "Добавить в избранное";
         // In the Favourites view the favourite toggle is hidden.
         if (_currentCollection == _allTracksFavourite)
         {
@@ -1253,15 +1262,16 @@ public class CollectionController : MonoBehaviour
         
         _listViewCollection.Rebuild();
         
-        // The selection bounds are checked against the full collection even when the view is
-        // showing filteredTracks.
-        if (currentIndex >= 0 && currentIndex < _currentCollection.list.Count)
+        // The selection bounds are checked against the list the view shows (filteredTracks or the
+        // full collection).
+        int shownCount = _listViewCollection.itemsSource.Count;
+        if (currentIndex >= 0 && currentIndex < shownCount)
         {
             _listViewCollection.selectedIndex = currentIndex;
         }
-        else if (_currentCollection.list.Count > 0)
+        else if (shownCount > 0)
         {
-            _listViewCollection.selectedIndex = _currentCollection.list.Count - 1;
+            _listViewCollection.selectedIndex = shownCount - 1;
         }
     }
     
@@ -1308,17 +1318,18 @@ public class CollectionController : MonoBehaviour
     }
     
     /// <summary>
-    /// The filtering runs on the thread pool and reads _currentCollection.list there, so the list
-    /// should not be changed while a search is running. A blank query returns a copy of the whole
-    /// collection, not the list itself.
+    /// The filtering runs on the thread pool over a copy of _currentCollection.list taken here on
+    /// the main thread, so the list may change while a search is running. A blank query returns
+    /// that copy of the whole collection, not the list itself.
     /// </summary>
     private async UniTask SearchTracksAsync(string searchText)
     {
+       List<(string name, string path)> tracks = new List<(string name, string path)>(_currentCollection.list);
        List<(string name, string path)> result = await UniTask.RunOnThreadPool(() => 
         {
             if (string.IsNullOrWhiteSpace(searchText))
             {
-                return new List<(string, string)>(_currentCollection.list);
+                return tracks;
             }
 
             // Every word must be found in the name, in any order and without regard to case or
@@ -1327,7 +1338,7 @@ public class CollectionController : MonoBehaviour
                                            .Select(w => RemoveDiacritics(w.Trim()).ToLowerInvariant())
                                            .ToArray();
 
-            return _currentCollection.list.Where(track => 
+            return tracks.Where(track => 
             {
                 string normalizedName = RemoveDiacritics(track.name).ToLowerInvariant();
                 return searchWords.All(word => normalizedName.Contains(word));

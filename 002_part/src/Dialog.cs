@@ -23,7 +23,8 @@ public class Dialog : MonoBehaviour
     {
 
         AddDragHandlers();
-        // A new dialog replaces any open one, including inactive ones.
+        // A new dialog replaces any open one, including inactive ones; they go at once, so their
+        // OnDestroy runs before the search focus is taken below.
         DestroyAllOtherInstances();
         ApplicationData.activeSearchfocus = false;
     }
@@ -36,7 +37,7 @@ public class Dialog : MonoBehaviour
         {
             if (obj != null && obj.gameObject != currentObject)
             {
-                Destroy(obj.gameObject);
+                DestroyImmediate(obj.gameObject);
             }
         }
     }

@@ -110,6 +110,7 @@ public class FileServer : MonoBehaviour
             catch (Exception e)
             {
                 Debug.LogError($"Failed to start server: {e}");
+                listener.Close();
 
                 // Обработка ошибок конкретно для порта
                 if (currentPortOffset == maxAttempts - 1)
@@ -201,13 +202,12 @@ public class FileServer : MonoBehaviour
 
                     lock (actionQueueLock)
                     {
-                        // Execute the action on the main thread
-                        if (canvasQR.enabled)
+                        // Execute the action on the main thread, where the canvas may be read
                             mainThreadActions.Enqueue(() =>
                             {
                                 try
                                 {
-                                    canvasQR.enabled = false;
+                                    if (canvasQR.enabled) canvasQR.enabled = false;
                                 }
                                 catch { }
                             });
@@ -350,6 +350,12 @@ public class FileServer : MonoBehaviour
                 json = reader.ReadToEnd();
             }
             PlayerControlCommand command = JsonUtility.FromJson<PlayerControlCommand>(json);
+            // An unknown or missing action is answered as an error before anything is queued.
+            if (command.action?.ToLower() is not ("play" or "pause" or "stop" or "next" or "restart"))
+            {
+                SendErrorResponse(response, "Unknown command: " + command.action);
+                return;
+            }
 
             lock (actionQueueLock)
             {
@@ -427,7 +433,8 @@ public class FileServer : MonoBehaviour
         {
             var tracks = new List<TrackData>();
 
-            foreach (var item in collectionController._allTracksPlaylist)
+            // A copy: the main thread may change the queue meanwhile.
+            foreach (var item in collectionController._allTracksPlaylist.ToArray())
             {
                 string name = item.Item1;
                 string path = item.Item2;
@@ -470,7 +477,8 @@ public class FileServer : MonoBehaviour
                     {
                         try
                         {
-                            collectionController._allTracksPlaylist.RemoveAt(index);
+                            // Found again here: an earlier removal may have moved it.
+                            collectionController._allTracksPlaylist.RemoveAt(collectionController._allTracksPlaylist.FindIndex(x => x.Item1 == data.name && x.Item2 == data.path));
                             collectionController._listViewPlaylist.Rebuild();
                         }
                         catch { }
@@ -647,7 +655,7 @@ public class FileServer : MonoBehaviour
         }
     }
 
-    private List<(string, string)> SearchFiles(string query)
+    private List<(string, string)> SearchFiles(string query, int maxResults = 100)
     {
         if (string.IsNullOrWhiteSpace(query))
             return new List<(string, string)>(collectionController._currentCollection.list);
@@ -675,7 +683,7 @@ public class FileServer : MonoBehaviour
             if (allWordsFound)
             {
                 results.Add(item);
-                if (results.Count >= (100)) break;
+                if (results.Count >= (maxResults)) break;
             }
         }
 
@@ -684,7 +692,7 @@ public class FileServer : MonoBehaviour
 
     private List<(string, string)> SearchFiles(string query, int offset, int limit)
     {
-        return SearchFiles(query).Skip(offset).Take(limit).ToList();
+        return SearchFiles(query, offset + limit).Skip(offset).Take(limit).ToList();
     }
 
     public static string RemoveDiacritics(string text)

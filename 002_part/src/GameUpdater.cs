@@ -76,7 +76,7 @@ public class GameUpdater : MonoBehaviour
                 }
                 else
                 {
-                    ShowUpdateDialog(false);
+                    ShowUpdateDialog(true);
                 }
                 
             }

@@ -102,6 +102,8 @@ public class InitUIToolkit : MonoBehaviour
     public Canvas passwordAdminPanelCanvas;
 
     private Coroutine _wrongPasswordButtonAnimationCoroutine;
+    private Vector2 _wrongPasswordButtonPosition;
+    private Color _wrongPasswordButtonColor;
     private Coroutine _selectPasswordTextCoroutine;
 
     [SerializeField] private Texture2D playImg;
@@ -279,6 +281,13 @@ public class InitUIToolkit : MonoBehaviour
         {
             StopCoroutine(_wrongPasswordButtonAnimationCoroutine);
         }
+        else if (buttonPasswordAdminPanel.GetComponent<RectTransform>() != null)
+        {
+            // Taken only while the button is at rest: a shake stopped midway left it moved and red.
+            _wrongPasswordButtonPosition = buttonPasswordAdminPanel.GetComponent<RectTransform>().anchoredPosition;
+            Image restImage = buttonPasswordAdminPanel.GetComponent<Image>();
+            _wrongPasswordButtonColor = restImage != null ? restImage.color : Color.white;
+        }
 
         _wrongPasswordButtonAnimationCoroutine = StartCoroutine(WrongPasswordAdminButtonAnimationCoroutine());
     }
@@ -293,8 +302,8 @@ public class InitUIToolkit : MonoBehaviour
             yield break;
         }
 
-        Vector2 originalPosition = rect.anchoredPosition;
-        Color originalColor = image != null ? image.color : Color.white;
+        Vector2 originalPosition = _wrongPasswordButtonPosition;
+        Color originalColor = _wrongPasswordButtonColor;
         Color errorColor = new Color(0.75f, 0.12f, 0.12f, 1f);
 
         if (image != null)
@@ -602,6 +611,8 @@ public class InitUIToolkit : MonoBehaviour
         // Clear removes every child, so the three fixed buttons are held in locals and added back.
         // Without that, the local, favourite and plus buttons would be lost.
         buttonsCollections.Clear();
+        // The hover labels of the tabs built last time are on the root, so they go too.
+        root.Query<Label>(null, "collection-tab-tooltip").ToList().ForEach(label => label.RemoveFromHierarchy());
         buttonsCollections.Add(staticOne);
         buttonsCollections.Add(staticTwo);
 
@@ -612,6 +623,7 @@ public class InitUIToolkit : MonoBehaviour
             newButton.tooltip = extKaraokeList.playlistInfo.Name;
             
             Label tooltip = new Label(extKaraokeList.playlistInfo.Name);
+            tooltip.AddToClassList("collection-tab-tooltip");
             
             tooltip.style.display = DisplayStyle.None; 
             tooltip.style.position = Position.Absolute;
@@ -675,9 +687,9 @@ public class InitUIToolkit : MonoBehaviour
         VisualElement containerVE = root.Q<VisualElement>("ButtonsCollections");
         Button targetbtn = containerVE.Q<Button>("collection-favoutite-btn");
         
-        // Moves the favourite button to index 2 once there are more than two children, so it ends
-        // up after the first external tab.
-        if (targetbtn != null && containerVE.childCount > 2)
+        // Moves the favourite button to index 2 once there is an external tab (more than three
+        // children), so it ends up after the first external tab and the plus button stays last.
+        if (targetbtn != null && containerVE.childCount > 3)
         {
             containerVE.Remove(targetbtn);
             containerVE.Insert(2, targetbtn);

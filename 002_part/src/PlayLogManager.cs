@@ -184,26 +184,32 @@ public class PlayLogManager : MonoBehaviour
             try
             {
                 string json;
+                string sentLogPath;
                 lock (_fileLock)
                 {
-                    json = File.ReadAllText(_currentLogPath);
+                    sentLogPath = _currentLogPath;
+                    json = File.ReadAllText(sentLogPath);
                 }
 
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
-                var response = await client.PostAsync("https://playlogs.example/upload_logs.php", content);
+                using var response = await client.PostAsync("https://playlogs.example/upload_logs.php", content);
 
                 if (response.IsSuccessStatusCode)
                 {
                     var responseString = await response.Content.ReadAsStringAsync();
                     Debug.Log("Server response: " + responseString);
 
-                    // The file is deleted only after a success status; on error or exception it
-                    // stays for a later upload.
+                    // The entries sent are removed only after a success status; on error or exception
+                    // they stay for a later upload. Plays added during the upload stay in the file that
+                    // was read, even when the month has changed since.
                     lock (_fileLock)
                     {
-                        File.Delete(_currentLogPath);
+                        var log = JsonUtility.FromJson<PlayLog>(File.ReadAllText(sentLogPath));
+                        log.tracks.RemoveRange(0, JsonUtility.FromJson<PlayLog>(json).tracks.Count);
+                        if (log.tracks.Count == 0) File.Delete(sentLogPath);
+                        else File.WriteAllText(sentLogPath, JsonUtility.ToJson(log, true));
                     }
                 }
                 else

@@ -6,9 +6,9 @@ public class PrefabContextMenu : MonoBehaviour
 
     void Start()
     {
-        // Only one context menu is kept; the previous one is destroyed before this one is
-        // registered.
-        if (ApplicationData.currentDialog != null) Destroy(ApplicationData.currentDialog);
+        // Only one context menu is kept; the previous one is destroyed (its OnDestroy run) before
+        // this one is registered.
+        if (ApplicationData.currentDialog != null) DestroyImmediate(ApplicationData.currentDialog);
         ApplicationData.currentDialog = this.gameObject;
         ApplicationData.activeSearchfocus = false;
     }

@@ -113,8 +113,9 @@ public class ScoreKarManager : MonoBehaviour
     {
         scoreContainer.text = score + " баллов";
 
-        // A running audio fade is stopped so two fades never fight over the volume.
-        if (audioFadeCoroutine != null) StopCoroutine(audioFadeCoroutine);
+        // Every running fade is stopped so two fades never fight over the volume or the panel:
+        // stopping only the auto-hide would leave the fade-out it started running.
+        StopAllCoroutines();
         if (showScoreClip != null)
         {
             audioSource.clip = showScoreClip;

@@ -128,7 +128,9 @@ public class SeconddScreen : MonoBehaviour
         ddChooseScreen.AddOptions(optionNames);
         if (PlayerPrefs.HasKey("NumSecondScreen"))
         {
-            currentScreen = PlayerPrefs.GetInt("NumSecondScreen");
+            // A monitor saved last time may be unplugged now: the last one there is is taken, as the
+            // dropdown does.
+            currentScreen = Mathf.Clamp(PlayerPrefs.GetInt("NumSecondScreen"), 0, displayInfos.Count - 1);
         }
         else
         {
@@ -144,8 +146,8 @@ public class SeconddScreen : MonoBehaviour
     {
 
         // The saved index may be outside the current display list, so it is range-checked before
-        // hiding.
-        if (currentScreen >= 0 && currentScreen < displayInfos.Count)
+        // hiding. Display 0 is the main window's and is never hidden.
+        if (currentScreen > 0 && currentScreen < displayInfos.Count)
         {
             displayInfos[currentScreen].HideDisplay();
         }
@@ -167,6 +169,15 @@ public class SeconddScreen : MonoBehaviour
                 // fullscreen at display 0's native size.
                 if (!ApplicationData.STANDALONE)
                 {
+                    // The window rectangle is stored first, as ToggleSecondDisplay does, so turning
+                    // the output off restores it.
+                    if (GetWindowRect(_mainWindowHandle, out RECT rect))
+                    {
+                        savedWidth = rect.Right - rect.Left;
+                        savedHeight = rect.Bottom - rect.Top;
+                        savedX = rect.Left;
+                        savedY = rect.Top;
+                    }
                     int secondScreenWidth = Display.displays[0].systemWidth;
                     int secondScreenHeight = Display.displays[0].systemHeight;
                     Screen.SetResolution(secondScreenWidth, secondScreenHeight, true);

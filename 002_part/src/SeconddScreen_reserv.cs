@@ -112,7 +112,9 @@ public class SeconddScreen_reserv : MonoBehaviour
         ddChooseScreen.AddOptions(optionNames);
         if (PlayerPrefs.HasKey("NumSecondScreen"))
         {
-            currentScreen = PlayerPrefs.GetInt("NumSecondScreen");
+            // A monitor saved last time may be unplugged now: the last one there is is taken, as the
+            // dropdown does.
+            currentScreen = Mathf.Clamp(PlayerPrefs.GetInt("NumSecondScreen"), 0, displayInfos.Count - 1);
         }
         else
         {
@@ -128,8 +130,10 @@ public class SeconddScreen_reserv : MonoBehaviour
     {
 
 
-        // The previous screen is hidden before currentScreen changes.
-        displayInfos[currentScreen].HideDisplay();
+        // The previous screen is hidden before currentScreen changes; display 0 is never shown
+        // through DisplayInfo, so it is not hidden either.
+        if (currentScreen != 0)
+            displayInfos[currentScreen].HideDisplay();
 
         currentScreen = value;
         if (isSecondDisplayActive)
@@ -255,6 +259,9 @@ public class SeconddScreen_reserv : MonoBehaviour
         
         isSecondDisplayActive = false;
         _initScreenDropDown();
+        // The handle and style that ToggleFullscreenWinFalse restores.
+        _mainWindowHandle = GetActiveWindow();
+        _savedWindowStyle = GetWindowLong(_mainWindowHandle, GWL_STYLE);
         
         AttachDoubleClickHandler();
     }

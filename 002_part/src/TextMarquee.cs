@@ -94,14 +94,14 @@ public class TextMarquee : MonoBehaviour
         {
             if (loop)
             {
-                // The end delay is set before ResetPosition, which replaces it with startDelay
-                // when that is positive, so the end delay only applies if startDelay is zero.
+                // The end delay is set after ResetPosition, which arms startDelay, so the end delay
+                // is the pause before the text comes round again.
+                ResetPosition();
                 if (endDelay > 0)
                 {
                     isInDelay = true;
                     delayTimer = endDelay;
                 }
-                ResetPosition();
             }
             else
             {
@@ -161,11 +161,12 @@ public class TextMarquee : MonoBehaviour
 
         float xPos = textRectTransform.anchoredPosition.x;
 
-        // The end is measured only by container width, not text width, so text longer than the
-        // container is cut off before its tail has passed.
+        // The end is the container width or, for text longer than the container, the text width,
+        // so the tail of long text has passed before it comes round again.
+        float endPosX = Mathf.Max(containerWidth, textWidth);
         return direction > 0
-            ? xPos <= -containerWidth   // Сдвиг влево -> проверяем левый край
-            : xPos >= containerWidth;    // Сдвиг вправо -> проверяем правый край
+            ? xPos <= -endPosX   // Сдвиг влево -> проверяем левый край
+            : xPos >= endPosX;    // Сдвиг вправо -> проверяем правый край
     }
 
     #endregion

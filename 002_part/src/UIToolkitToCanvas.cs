@@ -46,6 +46,8 @@ public class UIToolkitToCanvas : MonoBehaviour
     private void OnDisable()
     {
         ReleaseTexture();
+        // The copy made in OnEnable is this component's own; the next enable makes a new one.
+        Destroy(_uiDocument.panelSettings);
     }
 
     private void Update()

@@ -734,11 +734,14 @@ public class ViewPrefController : MonoBehaviour
 		{
 			ApplicationData.font = font.text;
 			TMP_FontAsset newFont = FontLoader.LoadTTF(ApplicationData.font);
-
-			ApplicationData.tmp1KaraokeLine.font = newFont;
-			ApplicationData.tmp2KaraokeLine.font = newFont;
-			ApplicationData.tittleKaraoke.font = newFont;
-			ApplicationData.textCountdown.font = newFont;
+			// A font file that is gone or fails to load leaves the texts their own font.
+			if (newFont != null)
+			{
+				ApplicationData.tmp1KaraokeLine.font = newFont;
+				ApplicationData.tmp2KaraokeLine.font = newFont;
+				ApplicationData.tittleKaraoke.font = newFont;
+				ApplicationData.textCountdown.font = newFont;
+			}
 		}
 
 		fontSize.text = PlayerPrefs.HasKey("fontSize") ? PlayerPrefs.GetInt("fontSize").ToString() : "90";
