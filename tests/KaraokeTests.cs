@@ -260,4 +260,32 @@ public class KaraokeTests : IDisposable
         string local = Path.Combine(ApplicationData.basePath, "Sftp Song.vkz");
         Until(host, () => PlaylistStatic.GetTracksAsync("Sftp").Result.SequenceEqual(new[] { ("Sftp Song", local) }));
     }
+
+    [Fact]
+    public void BreakMusicGoesOnPastAFileThatFailsToLoad()
+    {
+        Start();
+        string music = Directory.CreateDirectory(Path.Combine(dir, "music")).FullName;
+        File.WriteAllText(Path.Combine(music, "a.mp3"), "not audio");
+        File.WriteAllBytes(Path.Combine(music, "b.mp3"), Mp3(30));
+        // From random to the folder in name order, so the broken file comes first.
+        Run("click audiophone-loop-btn", "click settings-btn", "click tabBackgroundTab", "pick " + music, "click audioPhoneFolderChoose");
+        Until(host, () => ApplicationData.audioPhoneFolder == music);
+        Run("click audioPhoneToggleCoffee", "click closeSettings");
+        Until(host, () => ApplicationData.audioSourceBackground.IsPlaying());
+    }
+
+    [Fact]
+    public void ScoreShownAgainWhileTheLastFadesOutKeepsItsSound()
+    {
+        Start();
+        var score = ApplicationData.scoreKarManager;
+        score.ShowScore(0, 80);
+        // 0.3 s fading in and 2 s shown: the first score is fading out.
+        host.Wait(2.4f);
+        score.ShowScore(0, 90);
+        host.Wait(0.6f);
+        Assert.Equal(("Баллы: 90 баллов", 1f), (Screen("Баллы"), host.scene.scoreGroup.alpha));
+        Assert.True(score.GetComponent<AudioSource>().isPlaying);
+    }
 }

@@ -151,6 +151,9 @@ public class RemoteTests : IDisposable
     public void CollectionsAreListedAndSwitched()
     {
         Assert.Equal(new[] { "Песни", "Другие", "Favourites" }, Get("getCollections")["collections"].AsArray().Select(n => (string)n));
+        // A search in the window's collection, left behind by the switch.
+        host.Run("type searchField Alpha");
+        WaitFor(() => host.Run("screen").Contains("Коллекция (1):"));
 
         Post("setCollection", new { name = "Другие" });
         Assert.Contains("Коллекция (1):\n    1. Other", host.Run("screen").Replace("\r", ""));
@@ -158,9 +161,13 @@ public class RemoteTests : IDisposable
         // A track of the collection left behind is no longer offered, so it is not queued.
         Post("addToPlaylist", Track(alpha));
         Assert.Empty(Get("getPlaylist")["playlist"].AsArray());
+        host.Run("rclick collection 1");
+        host.Run("click Удалить из базы");
+        WaitFor(() => host.Run("screen").Contains("Трек успешно удалён"));
+        Assert.Contains("Коллекция (0) (фокус):", host.Run("screen"));
 
         Post("setCollection", new { name = "Favourites" });
-        Assert.Contains("Коллекция (0):", host.Run("screen"));
+        Assert.Contains("Коллекция (0) (фокус):", host.Run("screen"));
     }
 
     [Fact]

@@ -130,16 +130,57 @@ public class SceneTests : IDisposable
         host = Host.Start(dir);
         host.realTime = false;
         host.Run("click settings-btn");
+        var button = host.scene.ui.buttonPasswordAdminPanel;
+        var atRest = (button.GetComponent<UnityEngine.RectTransform>().anchoredPosition, button.GetComponent<UnityEngine.UI.Image>().color);
         host.Run("type passwordAdminPanelInput 4321");
         host.Run("click Войти");
         string screen = host.Run("screen");
         Assert.Contains("── Статус: Неверный пароль!", screen);
         Assert.DoesNotContain("Настройки:", screen);
+        // A second wrong try while the button still shakes: it comes back to where and how it was.
+        host.Run("click Войти");
+        host.Wait(1);
+        Assert.Equal(atRest, (button.GetComponent<UnityEngine.RectTransform>().anchoredPosition, button.GetComponent<UnityEngine.UI.Image>().color));
 
         host.Run("type passwordAdminPanelInput 1234");
         host.Run("click Войти");
         screen = host.Run("screen");
         Assert.Contains("Настройки: [Экран]", screen);
         Assert.DoesNotContain("Пароль настроек:", screen);
+    }
+
+    [Fact]
+    public void ASecondDialogOrMenuKeepsTheSearchFocusOff()
+    {
+        string tracks = Directory.CreateDirectory(Path.Combine(dir, "tracks")).FullName;
+        File.WriteAllText(Path.Combine(tracks, "A.vkz"), "");
+        File.WriteAllText(Path.Combine(tracks, "B.vkz"), "");
+        host = Host.Start(dir);
+        host.realTime = false;
+        // "Плейлист пуст!" twice: the second dialog replaces the first.
+        host.Run("click playlist-start-btn");
+        host.Run("click playlist-start-btn");
+        host.Step(2);
+        Assert.False(ApplicationData.activeSearchfocus);
+
+        host.Wait(2.5f);
+        host.Run("drop collection " + tracks);
+        KaraokeTests.Until(host, () => host.scene.ui.collectionList.childCount == 2);
+        host.Run("rclick collection 1");
+        host.Run("rclick collection 2");
+        host.Step(2);
+        Assert.False(ApplicationData.activeSearchfocus);
+    }
+
+    [Fact]
+    public void SavedMonitorThatIsGoneGivesTheLastOne()
+    {
+        UnityEngine.Application.UseDataFolder(dir);
+        UnityEngine.PlayerPrefs.SetInt("NumSecondScreen", 3);
+        UnityEngine.PlayerPrefs.Save();
+        host = Host.Start(dir);
+        host.realTime = false;
+        host.Run("click secscreen-btn");
+        Assert.Equal(1, host.scene.secondScreenCanvas.GetComponent<UnityEngine.Canvas>().targetDisplay);
     }
 }
