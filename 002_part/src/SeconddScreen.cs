@@ -128,8 +128,8 @@ public class SeconddScreen : MonoBehaviour
         ddChooseScreen.AddOptions(optionNames);
         if (PlayerPrefs.HasKey("NumSecondScreen"))
         {
-            // A monitor saved last time may be unplugged now: the last one there is is taken, as the
-            // dropdown does.
+            // The monitor saved last time may be unplugged now: then the last one connected is
+            // taken, as the dropdown shows.
             currentScreen = Mathf.Clamp(PlayerPrefs.GetInt("NumSecondScreen"), 0, displayInfos.Count - 1);
         }
         else
@@ -169,15 +169,6 @@ public class SeconddScreen : MonoBehaviour
                 // fullscreen at display 0's native size.
                 if (!ApplicationData.STANDALONE)
                 {
-                    // The window rectangle is stored first, as ToggleSecondDisplay does, so turning
-                    // the output off restores it.
-                    if (GetWindowRect(_mainWindowHandle, out RECT rect))
-                    {
-                        savedWidth = rect.Right - rect.Left;
-                        savedHeight = rect.Bottom - rect.Top;
-                        savedX = rect.Left;
-                        savedY = rect.Top;
-                    }
                     int secondScreenWidth = Display.displays[0].systemWidth;
                     int secondScreenHeight = Display.displays[0].systemHeight;
                     Screen.SetResolution(secondScreenWidth, secondScreenHeight, true);

@@ -112,8 +112,8 @@ public class SeconddScreen_reserv : MonoBehaviour
         ddChooseScreen.AddOptions(optionNames);
         if (PlayerPrefs.HasKey("NumSecondScreen"))
         {
-            // A monitor saved last time may be unplugged now: the last one there is is taken, as the
-            // dropdown does.
+            // The monitor saved last time may be unplugged now: then the last one connected is
+            // taken, as the dropdown shows.
             currentScreen = Mathf.Clamp(PlayerPrefs.GetInt("NumSecondScreen"), 0, displayInfos.Count - 1);
         }
         else
