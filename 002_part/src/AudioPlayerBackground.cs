@@ -223,6 +223,7 @@ public class AudioPlayerBackground : MonoBehaviour
             if (audioSource.clip != null) Destroy(audioSource.clip);
             audioSource.clip = clip;
             audioSource.Play();
+            isPaused = false;
         }
 
         currentAudioLoader = null;
