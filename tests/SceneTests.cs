@@ -131,7 +131,8 @@ public class SceneTests : IDisposable
         host.realTime = false;
         host.Run("click settings-btn");
         var button = host.scene.ui.buttonPasswordAdminPanel;
-        var atRest = (button.GetComponent<UnityEngine.RectTransform>().anchoredPosition, button.GetComponent<UnityEngine.UI.Image>().color);
+        var look = () => (button.GetComponent<UnityEngine.RectTransform>().anchoredPosition, button.GetComponent<UnityEngine.UI.Image>().color);
+        var atRest = look();
         host.Run("type passwordAdminPanelInput 4321");
         host.Run("click Войти");
         string screen = host.Run("screen");
@@ -140,7 +141,7 @@ public class SceneTests : IDisposable
         // A second wrong try while the button still shakes: it comes back to where and how it was.
         host.Run("click Войти");
         host.Wait(1);
-        Assert.Equal(atRest, (button.GetComponent<UnityEngine.RectTransform>().anchoredPosition, button.GetComponent<UnityEngine.UI.Image>().color));
+        Assert.Equal(atRest, look());
 
         host.Run("type passwordAdminPanelInput 1234");
         host.Run("click Войти");

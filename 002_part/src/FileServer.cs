@@ -467,7 +467,8 @@ public class FileServer : MonoBehaviour
 
             TrackData data = JsonUtility.FromJson<TrackData>(json);
 
-            int index = collectionController._allTracksPlaylist.FindIndex(x => x.Item1 == data.name && x.Item2 == data.path);
+            Predicate<(string, string)> sameTrack = x => x.Item1 == data.name && x.Item2 == data.path;
+            int index = collectionController._allTracksPlaylist.FindIndex(sameTrack);
 
             if (index >= 0)
             {
@@ -478,7 +479,7 @@ public class FileServer : MonoBehaviour
                         try
                         {
                             // Found again here: an earlier removal may have moved it.
-                            collectionController._allTracksPlaylist.RemoveAt(collectionController._allTracksPlaylist.FindIndex(x => x.Item1 == data.name && x.Item2 == data.path));
+                            collectionController._allTracksPlaylist.RemoveAt(collectionController._allTracksPlaylist.FindIndex(sameTrack));
                             collectionController._listViewPlaylist.Rebuild();
                         }
                         catch { }

@@ -281,11 +281,12 @@ public class InitUIToolkit : MonoBehaviour
         {
             StopCoroutine(_wrongPasswordButtonAnimationCoroutine);
         }
-        else if (buttonPasswordAdminPanel.GetComponent<RectTransform>() != null)
+        else
         {
             // Taken only while the button is at rest: a shake stopped midway left it moved and red.
-            _wrongPasswordButtonPosition = buttonPasswordAdminPanel.GetComponent<RectTransform>().anchoredPosition;
+            RectTransform restRect = buttonPasswordAdminPanel.GetComponent<RectTransform>();
             Image restImage = buttonPasswordAdminPanel.GetComponent<Image>();
+            if (restRect != null) _wrongPasswordButtonPosition = restRect.anchoredPosition;
             _wrongPasswordButtonColor = restImage != null ? restImage.color : Color.white;
         }
 

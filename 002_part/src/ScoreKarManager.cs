@@ -22,7 +22,6 @@ public class ScoreKarManager : MonoBehaviour
     private AudioSource audioSource;
 
     private Coroutine fadeCoroutine;
-    private Coroutine audioFadeCoroutine;
 
     private void Awake()
     {
@@ -114,19 +113,17 @@ public class ScoreKarManager : MonoBehaviour
         scoreContainer.text = score + " баллов";
 
         // Every running fade is stopped so two fades never fight over the volume or the panel:
-        // stopping only the auto-hide would leave the fade-out it started running.
+        // stopping only the auto-hide would leave the fade-out it started running. A pending
+        // auto-hide is dropped too, so each new score gets the full delay.
         StopAllCoroutines();
         if (showScoreClip != null)
         {
             audioSource.clip = showScoreClip;
             audioSource.volume = 0;
             audioSource.Play();
-            audioFadeCoroutine = StartCoroutine(FadeAudio(audioSource, 0, maxAudioVolume, audioFadeDuration));
+            StartCoroutine(FadeAudio(audioSource, 0, maxAudioVolume, audioFadeDuration));
         }
 
-        // Restarting the fade also drops a pending auto-hide, so each new score gets the full
-        // delay.
-        if (fadeCoroutine != null) StopCoroutine(fadeCoroutine);
         fadeCoroutine = StartCoroutine(FadeInAndAutoHide());
     }
 
