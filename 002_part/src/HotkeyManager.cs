@@ -41,7 +41,7 @@ public class HotkeyManager : MonoBehaviour
     private bool isRecording;
     [SerializeField] private Transform dialogCanvas;
     [SerializeField] private GameObject dialogPrefab;
-    private GameObject checkboxInstance;
+    private GameObject dialogInstance;
     private Hotkey currentHotkey;
     private TextMeshProUGUI currentTmPRO;
 
@@ -150,11 +150,11 @@ public class HotkeyManager : MonoBehaviour
                 }
             }
 
-            CheckLetterOrDigitPress();
+            FocusSearchOnSpace();
         }
     }
 
-    private void CheckLetterOrDigitPress()
+    private void FocusSearchOnSpace()
     {
         // On a Tab frame this returns early and leaves focus to the Tab hotkey's coroutine.
         // Otherwise Space handling could claim the search field in the same frame.
@@ -225,12 +225,12 @@ public class HotkeyManager : MonoBehaviour
             return;
         }
 
-        SQL.Playlist choosePlayList =
+        SQL.Playlist chosenPlaylist =
             ApplicationData.globalKaraokeLists[index]; //Получаем коллекцию под указанной кнопкой.
         InitUIToolkit.Instance.searchField.value = ""; //Обнуляем поиск
 
         //Отображаем выбранную коллекцию
-        ApplicationData.collectionController.UpdateViewFromExternalCollections(choosePlayList.playlistInfo.Name);
+        ApplicationData.collectionController.UpdateViewFromExternalCollections(chosenPlaylist.playlistInfo.Name);
 
         //Убираем класс "selected" выделенный у всех элементов
         foreach (var c in InitUIToolkit.Instance.buttonsCollections.Children())
@@ -243,7 +243,7 @@ public class HotkeyManager : MonoBehaviour
         {
             // Buttons are matched by their text against the playlist name, so every button with
             // the same name gets marked.
-            if ((c as UnityEngine.UIElements.Button).text == choosePlayList.playlistInfo.Name)
+            if ((c as UnityEngine.UIElements.Button).text == chosenPlaylist.playlistInfo.Name)
             {
                 c.AddToClassList("selected");
             }
@@ -316,9 +316,9 @@ public class HotkeyManager : MonoBehaviour
     {
         // The dialog instance is kept so ResetRecording can close it. ResetRecording depends on
         // StartRecording having run first.
-        checkboxInstance = Instantiate(dialogPrefab, dialogCanvas);
+        dialogInstance = Instantiate(dialogPrefab, dialogCanvas);
 
-        checkboxInstance
+        dialogInstance
             .GetComponent<Dialog>()
             .Setup(
                 hotkey.actionName,
@@ -345,7 +345,7 @@ public class HotkeyManager : MonoBehaviour
         currentTmPRO = null; //Обнуляем текст
         firstKey = null; //Обнуляем клавиши
         secondKey = null;
-        checkboxInstance.GetComponent<Dialog>().Close(); //Закрываем диалоговое окно
+        dialogInstance.GetComponent<Dialog>().Close(); //Закрываем диалоговое окно
     }
 
     /// <summary>
@@ -358,13 +358,11 @@ public class HotkeyManager : MonoBehaviour
         // other actions.
         hotkeys.Add(new Hotkey("Во весь экран", KeyCode.F1, () =>
         {
-            var _scr = ApplicationData.secondScreen;
-            _scr.ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
+            ApplicationData.secondScreen.ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
         }));
         hotkeys.Add(new Hotkey("След. видео", KeyCode.F2, () =>
         {
-            var _vid = ApplicationData.videoPlayerBackground;
-            _vid.PlayNext();
+            ApplicationData.videoPlayerBackground.PlayNext();
         }));
         hotkeys.Add(new Hotkey("Добавить в избранное", KeyCode.F3, AddTrackToFavourites));
         hotkeys.Add(new Hotkey("Добавить в плейлист", KeyCode.F4, AddToPlaylist));
@@ -382,13 +380,11 @@ public class HotkeyManager : MonoBehaviour
         }));
         hotkeys.Add(new Hotkey("Очистить плейлист", KeyCode.F6, () =>
         {
-            var _col = ApplicationData.collectionController;
-            _col.ClearPlaylist();
+            ApplicationData.collectionController.ClearPlaylist();
         }));
         hotkeys.Add(new Hotkey("След. аудио фон", KeyCode.F7, () =>
         {
-            var _aud = ApplicationData.audioSourceBackground;
-            _aud.NextTrack();
+            ApplicationData.audioSourceBackground.NextTrack();
         }));
         hotkeys.Add(new Hotkey("Старт аудио фон", KeyCode.F8, () =>
         {
@@ -409,18 +405,15 @@ public class HotkeyManager : MonoBehaviour
         }));
         hotkeys.Add(new Hotkey("Пауза караоке", KeyCode.F9, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.PlayPause(false);
+            ApplicationData.KARAOKECONTROLLER.PlayPause(false);
         }));
         hotkeys.Add(new Hotkey("Останов. караоке", KeyCode.F10, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.StopBtn(false, false, false);
+            ApplicationData.KARAOKECONTROLLER.StopBtn(false, false, false);
         }));
         hotkeys.Add(new Hotkey("След. трек в плейлисте", KeyCode.F11, () =>
         {
-            var _list = ApplicationData.playlistController;
-            _list.NextTrack(true);
+            ApplicationData.playlistController.NextTrack(true);
         }));
         hotkeys.Add(new Hotkey("Запустить трек караоке", KeyCode.Return, () =>
         {
@@ -429,24 +422,20 @@ public class HotkeyManager : MonoBehaviour
 
         hotkeys.Add(new Hotkey("Скорость +", KeyCode.RightArrow, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.IncreaseSpeed();
+            ApplicationData.KARAOKECONTROLLER.IncreaseSpeed();
         }));
         hotkeys.Add(new Hotkey("Скорость -", KeyCode.LeftArrow, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.DecreaseSpeed();
+            ApplicationData.KARAOKECONTROLLER.DecreaseSpeed();
         }));
 
-        hotkeys.Add(new Hotkey("Тональность +", KeyCode.F1 - 2, () =>
+        hotkeys.Add(new Hotkey("Тональность +", KeyCode.PageUp, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.IncreasePitch();
+            ApplicationData.KARAOKECONTROLLER.IncreasePitch();
         }));
-        hotkeys.Add(new Hotkey("Тональность -", KeyCode.F1 - 1, () =>
+        hotkeys.Add(new Hotkey("Тональность -", KeyCode.PageDown, () =>
         {
-            var _kar = ApplicationData.KARAOKECONTROLLER;
-            _kar.DecreasePitch();
+            ApplicationData.KARAOKECONTROLLER.DecreasePitch();
         }));
 
         hotkeys.Add(new Hotkey("Фокус коллекция/плейлист", KeyCode.Tab, () =>
@@ -562,7 +551,7 @@ public class HotkeyManager : MonoBehaviour
         {
             // Focus is changed one frame later. The existing note states that focus does not move
             // without this wait.
-            yield return (null); //О.о. Блин, без этого не переносится всё!
+            yield return null; //О.о. Блин, без этого не переносится всё!
 
             InitUIToolkit.Instance.collectionList.Focus();
             // Selection resets to the first row on every switch, not to the previous position.
@@ -573,7 +562,7 @@ public class HotkeyManager : MonoBehaviour
         }
         else //Если сейчас фокус на списке треков
         {
-            yield return (null); //О.о. Блин, без этого не переносится всё!
+            yield return null; //О.о. Блин, без этого не переносится всё!
 
             InitUIToolkit.Instance.playlistList.Focus();
             InitUIToolkit.Instance.playlistList.selectedIndex = 0;
@@ -726,26 +715,26 @@ public class HotkeyManager : MonoBehaviour
         {
             GameObject hotkeyInstance = Instantiate(hotkeyElementPrefab, mainCanvas.transform); //Создаем префаб
 
-            var closeButton = hotkeyInstance.GetComponentInChildren<UnityEngine.UI.Button>();
+            var recordButton = hotkeyInstance.GetComponentInChildren<UnityEngine.UI.Button>();
             // The prefab is expected to hold at least two TextMeshProUGUI. Index 0 shows the
             // action name and index 1 shows the binding, which recording overwrites.
-            var tmproS = hotkeyInstance.GetComponentsInChildren<TextMeshProUGUI>();
+            var texts = hotkeyInstance.GetComponentsInChildren<TextMeshProUGUI>();
 
-            closeButton.onClick.AddListener(() =>
+            recordButton.onClick.AddListener(() =>
             {
-                StartRecording(hotkey, tmproS[1]);
+                StartRecording(hotkey, texts[1]);
             }); //Кнопка начала записи с хоткеем и текстом
-            tmproS[0].text = hotkey.actionName; //Название хоткея
+            texts[0].text = hotkey.actionName; //Название хоткея
 
             if (hotkey.alternateKey == KeyCode.None) //Отображать последнюю введенную пользователем клавишу
             {
-                tmproS[1].text = hotkey.primaryKey.ToString();
+                texts[1].text = hotkey.primaryKey.ToString();
             }
             else
             {
                 // Shown as primary + alternate. This matches the order the recorder writes first +
                 // second.
-                tmproS[1].text = hotkey.primaryKey.ToString() + " + " + hotkey.alternateKey.ToString();
+                texts[1].text = hotkey.primaryKey.ToString() + " + " + hotkey.alternateKey.ToString();
             }
         }
     }

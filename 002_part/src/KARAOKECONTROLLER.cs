@@ -246,7 +246,7 @@ namespace SQL
                 else video.FadeOut(0.3f, true);
             }
             if (ApplicationData.marqueeCoffeeBreakeToggle) marqueeContainer.alpha = back ? 1 : 0;
-            if (ApplicationData.logoCoffeeBreakeToggle && !ApplicationData.logoToggle) logoImage.color = back ? new Color(1, 1, 1, 1) : new Color(0, 0, 0, 0);
+            if (ApplicationData.logoCoffeeBreakeToggle && !ApplicationData.logoToggle) logoImage.color = back ? Color.white : Color.clear;
             // While the queue plays on, PlaylistController fades the music itself.
             if (ApplicationData.playPlaylist) return;
             if (back) ApplicationData.audioSourceBackground.FadeIn();
@@ -254,12 +254,12 @@ namespace SQL
         }
 
         /// <summary>
-        /// flag true only pauses; false switches between pause and play.
+        /// pauseOnly true only pauses; false switches between pause and play.
         /// </summary>
-        public void PlayPause(bool flag)
+        public void PlayPause(bool pauseOnly)
         {
             if (!isPlaying) return;
-            isPaused = !isPaused || flag;
+            isPaused = !isPaused || pauseOnly;
             foreach (AudioSource source in _allAudioObjects)
             {
                 if (isPaused) source.Pause();
@@ -279,11 +279,11 @@ namespace SQL
         }
 
         /// <summary>
-        /// button false fades out over ApplicationData.globalFadeout first; second marks the track's
-        /// natural end (score, then the next track of a started queue); third keeps the background
-        /// away, for a track that follows at once.
+        /// button false fades out over ApplicationData.globalFadeout first; trackEnded marks the
+        /// track's natural end (score, then the next track of a started queue); keepBackgroundAway
+        /// keeps the background away, for a track that follows at once.
         /// </summary>
-        public void StopBtn(bool button, bool second = false, bool third = false)
+        public void StopBtn(bool button, bool trackEnded = false, bool keepBackgroundAway = false)
         {
             if (!button)
             {
@@ -303,13 +303,13 @@ namespace SQL
             InitUIToolkit.Instance.progressBar.value = 0;
             InitUIToolkit.Instance.currentTime.text = FormatTime(0);
             timeRemaningSec = 0;
-            if (second)
+            if (trackEnded)
             {
                 ApplicationData.scoreKarManager.ShowScore();
                 if (ApplicationData.playPlaylist) ApplicationData.playlistController.NextTrack(false);
             }
             // After NextTrack: an empty queue has stopped the playlist, and the music may come back.
-            if (!third) GiveWay(true);
+            if (!keepBackgroundAway) GiveWay(true);
         }
 
         public void FadeOutAndStop(float duration)
@@ -379,12 +379,12 @@ namespace SQL
 
         public void FadePanelTitle(float alpha, float duration = 0.5f)
         {
-            FadeOutPanelTitleDelayed(0f, duration, alpha);
+            StartTitleFade(0f, duration, alpha);
         }
 
-        public void FadeOutPanelTitleDelayed(float delay, float duration) => FadeOutPanelTitleDelayed(delay, duration, 0f);
+        public void FadeOutPanelTitleDelayed(float delay, float duration) => StartTitleFade(delay, duration, 0f);
 
-        private void FadeOutPanelTitleDelayed(float delay, float duration, float alpha)
+        private void StartTitleFade(float delay, float duration, float alpha)
         {
             if (titleFade != null) StopCoroutine(titleFade);
             titleFade = StartCoroutine(FadeTitle(delay, duration, alpha));

@@ -41,20 +41,20 @@ public class ScoreKarManager : MonoBehaviour
     /// </summary>
     public void ShowScore(int _mode = -1, int _score = -1)
     {
-        int randomScore;
+        int score;
         if (_score == -1)
         {
             try
             {
-                randomScore = int.Parse(scoreInputdield.text);
+                score = int.Parse(scoreInputdield.text);
             } catch
             {
                 // Empty or non-numeric input falls back to 100.
-                randomScore = 100;
+                score = 100;
             }
         } else
         {
-            randomScore = _score;
+            score = _score;
         }
 
 
@@ -80,16 +80,16 @@ public class ScoreKarManager : MonoBehaviour
             // Random.Range is exclusive, so mode 1 gives 50 to 75 and mode 4 gives 96 to 100. Any
             // other mode keeps the typed or passed score.
             case 1:
-                randomScore = Random.Range(50, 76);
+                score = Random.Range(50, 76);
                 break;
             case 2:
-                randomScore = Random.Range(76, 86);
+                score = Random.Range(76, 86);
                 break;
             case 3:
-                randomScore = Random.Range(86, 96);
+                score = Random.Range(86, 96);
                 break;
             case 4:
-                randomScore = Random.Range(96, 101);
+                score = Random.Range(96, 101);
                 break;
 
             default:
@@ -97,7 +97,7 @@ public class ScoreKarManager : MonoBehaviour
         }
  
 
-        SetScore(randomScore);
+        SetScore(score);
         
     }
 
