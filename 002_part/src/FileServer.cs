@@ -389,8 +389,7 @@ public class FileServer : MonoBehaviour
                 });
             }
 
-            var resp = new SimpleResponse { success = true };
-            SendJsonResponse(response, resp);
+            SendJsonResponse(response, new SimpleResponse { success = true });
         }
         catch (Exception e)
         {
@@ -436,9 +435,7 @@ public class FileServer : MonoBehaviour
             // A copy: the main thread may change the queue meanwhile.
             foreach (var item in collectionController._allTracksPlaylist.ToArray())
             {
-                string name = item.Item1;
-                string path = item.Item2;
-                tracks.Add(new TrackData { name = name, path = path });
+                tracks.Add(new TrackData { name = item.Item1, path = item.Item2 });
             }
 
             var playlist = new PlaylistResponse
@@ -674,7 +671,7 @@ public class FileServer : MonoBehaviour
 
             foreach (string word in queryWords)
             {
-                if (!RemoveDiacritics(itemName).ToLowerInvariant().Contains(RemoveDiacritics(word.Trim()).ToLowerInvariant()))
+                if (!RemoveDiacritics(itemName).ToLowerInvariant().Contains(RemoveDiacritics(word).ToLowerInvariant()))
                 {
                     allWordsFound = false;
                     break;
@@ -684,7 +681,7 @@ public class FileServer : MonoBehaviour
             if (allWordsFound)
             {
                 results.Add(item);
-                if (results.Count >= (maxResults)) break;
+                if (results.Count >= maxResults) break;
             }
         }
 
@@ -1023,10 +1020,7 @@ public class FileServer : MonoBehaviour
     private void ProcessChannelVolume(HttpListenerRequest request, HttpListenerResponse response)
     {
         var command = ReadPostData<ChannelVolumeCommand>(request);
-        int channel = command.channel;
-        int value = command.value;
-
-        SetChannelVolume(channel, value);
+        SetChannelVolume(command.channel, command.value);
         SendOk(response);
     }
 
@@ -1074,7 +1068,7 @@ public class FileServer : MonoBehaviour
     {
         var status = new MediaStatusResponse
         {
-            // Получаем реальные данные из ваших контроллеров
+            // Получаем данные из контроллеров
             audioBgMode = audioSourceBackground.GetAudioPhoneModePlaying(),
             audioBgVolume = (int)(audioSourceBackground.GetVolume() * 100),
             audioBgMute = InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active"),

@@ -23,7 +23,7 @@ public class ViewPrefController : MonoBehaviour
 	[SerializeField] private Image colorFuture;
 	[SerializeField] private Image colorPast;
 
-	private bool furureColorChoose = true;
+	private bool futureColorChoose = true;
 
 	private Color selectedColor;
 
@@ -391,14 +391,11 @@ public class ViewPrefController : MonoBehaviour
 	{
 	    RectTransform darkBackgroundRect = darkBackgroundKarContainer.GetComponent<RectTransform>();
 	    
-	    float fontSize = ApplicationData.fontSize;
-	    
-	    TMP_FontAsset font = ApplicationData.tmp1KaraokeLine.font;
 	    float topBottomPadding = 24f;
 	    
 	    // Room for two lyric lines at 1.2 times the font size plus padding: at size 90 the height
 	    // is 90 * 1.2 * 2 + 24 = 240.
-	    float newHeight = (fontSize * 1.2f) * 2 + topBottomPadding;
+	    float newHeight = (ApplicationData.fontSize * 1.2f) * 2 + topBottomPadding;
 	    
 	    darkBackgroundRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, newHeight);
 	}
@@ -442,7 +439,7 @@ public class ViewPrefController : MonoBehaviour
 	public void colorFutureChoose()
 	{
 		flexibleColorPickerCanvas.gameObject.SetActive(true);
-		furureColorChoose = true;
+		futureColorChoose = true;
 
 		flexibleColorPicker.SetColor(colorFuture.color);
 	}
@@ -450,7 +447,7 @@ public class ViewPrefController : MonoBehaviour
 	public void colorPastChoose()
 	{
 		flexibleColorPickerCanvas.gameObject.SetActive(true);
-		furureColorChoose = false;
+		futureColorChoose = false;
 
 		flexibleColorPicker.SetColor(colorPast.color);
 	}
@@ -459,26 +456,23 @@ public class ViewPrefController : MonoBehaviour
 	/// Valid numbers are stored without a range check; on bad input the field shows 100 but the
 	/// stored value is left as it was.
 	/// </summary>
-	public void scorePointsTMPChoose(TMP_InputField tMP_InputField)
+	public void scorePointsTMPChoose(TMP_InputField inputField)
 	{
-		var tMPvalue = 100;
-
 		try
 		{
-			tMPvalue = Int32.Parse(tMP_InputField.text);
-			PlayerPrefs.SetInt("scorePointsTMP", tMPvalue);
+			PlayerPrefs.SetInt("scorePointsTMP", Int32.Parse(inputField.text));
 		}
 		catch
 		{
 			GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
 			dialog.GetComponent<Dialog>().Setup("Внимание!", "Требуется ввести число 0 - 100", 2);
-			tMP_InputField.text = "100";
+			inputField.text = "100";
 		}
 	}
 
-	public void modeScoreTMPChoose(TMP_Dropdown tMP_Dropdown)
+	public void modeScoreTMPChoose(TMP_Dropdown dropdown)
 	{
-		PlayerPrefs.SetInt("modeScoreTMP", tMP_Dropdown.value);
+		PlayerPrefs.SetInt("modeScoreTMP", dropdown.value);
 	}
 
 	public async void logoChoose()
@@ -506,7 +500,7 @@ public class ViewPrefController : MonoBehaviour
 		PlayerPrefs.Save();
 		// Alpha zero hides the logo image without disabling the object.
 		logoImage.color =
-			ApplicationData.logoToggle ? new Color(1, 1, 1, 1) : new Color(0, 0, 0, 0);
+			ApplicationData.logoToggle ? Color.white : Color.clear;
 		ApplicationData.logoCoffeeBreakeToggle = false;
 		PlayerPrefsHelper.SetBool("logoCoffeeBreakeToggle", ApplicationData.logoCoffeeBreakeToggle);
 		PlayerPrefs.Save();
@@ -610,8 +604,8 @@ public class ViewPrefController : MonoBehaviour
 		PlayerPrefs.Save();
 		// Like the break ticker: hidden during a track, shown between tracks.
 		logoImage.color = ApplicationData.logoCoffeeBreakeToggle && !ApplicationData.KARAOKECONTROLLER.isPlaying
-			? new Color(1, 1, 1, 1)
-			: new Color(0, 0, 0, 0);
+			? Color.white
+			: Color.clear;
 
 		ApplicationData.logoToggle = false;
 		PlayerPrefsHelper.SetBool("logoToggle", ApplicationData.logoToggle);
@@ -790,7 +784,7 @@ public class ViewPrefController : MonoBehaviour
 		AdjustDarkBackgroundContainerHeight();
 	}
 
-	private void loadLogoMarqeePreferenceFromPlayerPrefs()
+	private void loadLogoMarqueePreferenceFromPlayerPrefs()
 	{
 		logo.text = PlayerPrefs.HasKey("logo") ? PlayerPrefs.GetString("logo") : "";
 		if (!string.IsNullOrEmpty(logo.text))
@@ -809,8 +803,8 @@ public class ViewPrefController : MonoBehaviour
 		SetToggleValue(logoToggleCoffee, ApplicationData.logoCoffeeBreakeToggle);
 		// The logo shows if either the main or the break flag is set.
 		logoImage.color = ApplicationData.logoCoffeeBreakeToggle || ApplicationData.logoToggle
-			? new Color(1, 1, 1, 1)
-			: new Color(0, 0, 0, 0);
+			? Color.white
+			: Color.clear;
 
 		ApplicationData.marquee =
 			PlayerPrefs.HasKey("marquee") ? PlayerPrefs.GetString("marquee") : "КАРАОКЕ TALMERIO.RU";
@@ -875,7 +869,7 @@ public class ViewPrefController : MonoBehaviour
 		loadVideoPreferenceFromPlayerPrefs();
 		loadAudioPreferenceFromPlayerPrefs();
 		loadFontPreferenceFromPlayerPrefs();
-		loadLogoMarqeePreferenceFromPlayerPrefs();
+		loadLogoMarqueePreferenceFromPlayerPrefs();
 
 		playlistDelay.text =
 			PlayerPrefs.HasKey("playlistDelay") ? PlayerPrefs.GetInt("playlistDelay").ToString() : "1";
@@ -890,9 +884,9 @@ public class ViewPrefController : MonoBehaviour
 		passwordAdminPanel.text = ApplicationData.passwordAdminPanel;
 		if (PlayerPrefs.HasKey("showNextTrackTittle"))
 		{
-			int toggle = PlayerPrefs.GetInt("showNextTrackTittle");
+			int storedValue = PlayerPrefs.GetInt("showNextTrackTittle");
 			// Only a stored 1 counts as on; any other number turns the next-title display off.
-			SetToggleValue(showNextTrackTittleToggle, toggle == 1 ? true : false);
+			SetToggleValue(showNextTrackTittleToggle, storedValue == 1);
 		}
 		else
 		{
@@ -1017,7 +1011,7 @@ public class ViewPrefController : MonoBehaviour
 	/// </summary>
 	public void colorSave()
 	{
-		if (furureColorChoose)
+		if (futureColorChoose)
 		{
 			ApplicationData.colorFuture = selectedColor;
 			colorFuture.color = selectedColor;
