@@ -577,8 +577,8 @@ public class InitUIToolkit : MonoBehaviour
 
         collectionPlusBtn.clicked += () =>
         {
-            GameObject addExtColletion = Instantiate(prefabForm, dialogContainer);
-            AddExtCollectionFromPrefab newFormController = addExtColletion.GetComponent<AddExtCollectionFromPrefab>();
+            GameObject addExtCollection = Instantiate(prefabForm, dialogContainer);
+            AddExtCollectionFromPrefab newFormController = addExtCollection.GetComponent<AddExtCollectionFromPrefab>();
             newFormController.SetupForFolder();
         };
         preview.RegisterCallback<ClickEvent>(OnDoubleClick);
@@ -605,17 +605,13 @@ public class InitUIToolkit : MonoBehaviour
     /// </summary>
     public void UpdateViewFromExternalCollections()
     {
-        Button staticOne = collectionCollectionBtn;
-        Button staticTwo = collectionFavoutiteBtn;
-        Button staticThree = collectionPlusBtn;
-        
-        // Clear removes every child, so the three fixed buttons are held in locals and added back.
-        // Without that, the local, favourite and plus buttons would be lost.
+        // Clear removes every child, so the three fixed buttons (local, favourite, plus) are added
+        // back from their fields.
         buttonsCollections.Clear();
         // The hover labels of the tabs built last time are on the root, so they go too.
         root.Query<Label>(null, "collection-tab-tooltip").ToList().ForEach(label => label.RemoveFromHierarchy());
-        buttonsCollections.Add(staticOne);
-        buttonsCollections.Add(staticTwo);
+        buttonsCollections.Add(collectionCollectionBtn);
+        buttonsCollections.Add(collectionFavoutiteBtn);
 
         foreach (Playlist extKaraokeList in ApplicationData.globalKaraokeLists)
         {
@@ -683,7 +679,7 @@ public class InitUIToolkit : MonoBehaviour
             
         }
         
-        buttonsCollections.Add(staticThree);
+        buttonsCollections.Add(collectionPlusBtn);
         
         VisualElement containerVE = root.Q<VisualElement>("ButtonsCollections");
         Button targetbtn = containerVE.Q<Button>("collection-favoutite-btn");
@@ -725,11 +721,11 @@ public class InitUIToolkit : MonoBehaviour
         // clickedKarList stays null and the Type check below throws before any refresh listener is
         // attached.
         Playlist clickedKarList = null;
-        foreach (var VARIABLE in ApplicationData.globalKaraokeLists)
+        foreach (var karaokeList in ApplicationData.globalKaraokeLists)
         {
-            if (VARIABLE.playlistInfo.Name == tableName)
+            if (karaokeList.playlistInfo.Name == tableName)
             {
-                clickedKarList = VARIABLE;
+                clickedKarList = karaokeList;
             }
         }
         
@@ -819,9 +815,9 @@ public class InitUIToolkit : MonoBehaviour
 
     void OnTempoShowClicked(ClickEvent evt)
     {
-        float currentTime = Time.unscaledTime; 
+        float now = Time.unscaledTime; 
 
-        if (currentTime - lastClickTime <= doubleClickDelay)
+        if (now - lastClickTime <= doubleClickDelay)
         {
             OnTempoShowDoubleClick(evt);
             // Resetting to 0 makes a third quick click start a new pair instead of firing again.
@@ -829,21 +825,21 @@ public class InitUIToolkit : MonoBehaviour
         }
         else
         {
-            lastClickTime = currentTime;
+            lastClickTime = now;
         }
     }
     void OnToneShowClicked(ClickEvent evt)
     {
-        float currentTime = Time.unscaledTime; 
+        float now = Time.unscaledTime; 
 
-        if (currentTime - lastClickTime <= doubleClickDelay)
+        if (now - lastClickTime <= doubleClickDelay)
         {
             OnToneShowDoubleClick(evt);
             lastClickTime = 0; 
         }
         else
         {
-            lastClickTime = currentTime;
+            lastClickTime = now;
         }
     }
     
