@@ -21,7 +21,7 @@ using Image = UnityEngine.UI.Image;
 public class CollectionController : MonoBehaviour
 {
     private const float DoubleClickTime = 0.3f;
-    private string connectionPath;
+    private string connectionString;
     public ListView _listViewCollection;
     public ListView _listViewPlaylist;
     private TextField _searchField;
@@ -186,7 +186,7 @@ public class CollectionController : MonoBehaviour
 
         // The connection string points at Database.db inside the data folder. Both CreateDatabase
         // and the duplicate cleanup use it.
-        connectionPath = "URI=file:" + Application.dataPath + "/Database.db";
+        connectionString = "URI=file:" + Application.dataPath + "/Database.db";
 
         InitializeDragGhost();
 
@@ -194,9 +194,9 @@ public class CollectionController : MonoBehaviour
         // and "Favourites", so favourites are never added to the global lists.
         await SQL.PlaylistStatic.CreateTable("Favourites");
         await SQL.PlaylistsInfo.AddPlaylistInfo("Favourites", 0);
-        PlaylistInfo _collectionInfo = new PlaylistInfo("Favourites", 0);
-        List<(string name, string path)> _list = await SQL.PlaylistStatic.GetTracksAsync("Favourites");
-        _allTracksFavourite = new Playlist( _collectionInfo, _list);
+        PlaylistInfo favouritesInfo = new PlaylistInfo("Favourites", 0);
+        List<(string name, string path)> favouriteTracks = await SQL.PlaylistStatic.GetTracksAsync("Favourites");
+        _allTracksFavourite = new Playlist( favouritesInfo, favouriteTracks);
         await SQL.PlaylistStatic.CreateTable("Tracks");
         await SQL.PlaylistsInfo.AddPlaylistInfo("Tracks", 0);
         _allTracksCollection = new Playlist(new PlaylistInfo("Tracks", 0), await SQL.PlaylistStatic.GetTracksAsync("Tracks"));
@@ -247,16 +247,16 @@ public class CollectionController : MonoBehaviour
     
     private async Task InitializeExtCollections() // Вызывается 1 раз в самом начале загрузки приложения
     {
-        List<PlaylistInfo> allCollectionsinfo = await PlaylistsInfo.GetAllPlaylistsInfo();
-        foreach (var _collectionInfo in allCollectionsinfo)
+        List<PlaylistInfo> allCollectionsInfo = await PlaylistsInfo.GetAllPlaylistsInfo();
+        foreach (var collectionInfo in allCollectionsInfo)
         {
-            if (_collectionInfo.Name != "Tracks" && _collectionInfo.Name != "Favourites")
+            if (collectionInfo.Name != "Tracks" && collectionInfo.Name != "Favourites")
             {
                 Debug.Log("Найдена таблица " + gameObject.name);
                 Debug.Log("Инициализцаия");
-                List<(string name, string path)> _list = await SQL.PlaylistStatic.GetTracksAsync(_collectionInfo.Name);
-                var _playlist = new Playlist(_collectionInfo,_list);
-                ApplicationData.globalKaraokeLists.Add(_playlist);
+                List<(string name, string path)> tracks = await SQL.PlaylistStatic.GetTracksAsync(collectionInfo.Name);
+                var playlist = new Playlist(collectionInfo,tracks);
+                ApplicationData.globalKaraokeLists.Add(playlist);
             }
         }
     }
@@ -266,88 +266,88 @@ public class CollectionController : MonoBehaviour
 
             // Для внешних коллекций
             
-            foreach (var clickedKarList in ApplicationData.globalKaraokeLists)
+            foreach (var karaokeList in ApplicationData.globalKaraokeLists)
             {
                 // Type 0 is local, Type 1 is loaded over HTTP and Type 2 over SFTP. Any other
-                // non-zero type leaves _playlist null, and that list is skipped.
-                if (clickedKarList.playlistInfo.Type != 0)
+                // non-zero type leaves loadedPlaylist null, and that list is skipped.
+                if (karaokeList.playlistInfo.Type != 0)
                 {
-                    Playlist _playlist = null;
+                    Playlist loadedPlaylist = null;
 
-                    if (clickedKarList.playlistInfo.Type == 1)
+                    if (karaokeList.playlistInfo.Type == 1)
                     {
 
-                        _playlist = new Playlist(clickedKarList.playlistInfo.Url,
-                            clickedKarList.playlistInfo.Login, clickedKarList.playlistInfo.Password, "_playlist");
-                        await _playlist.LoginAndLoadDataAsync();
+                        loadedPlaylist = new Playlist(karaokeList.playlistInfo.Url,
+                            karaokeList.playlistInfo.Login, karaokeList.playlistInfo.Password, "_playlist");
+                        await loadedPlaylist.LoginAndLoadDataAsync();
 
                     }
-                    else if (clickedKarList.playlistInfo.Type == 2)
+                    else if (karaokeList.playlistInfo.Type == 2)
                     {
 
 
-                        _playlist = new Playlist(
-                            clickedKarList.playlistInfo.Url,
-                            clickedKarList.playlistInfo.Login,
-                            clickedKarList.playlistInfo.Password,
+                        loadedPlaylist = new Playlist(
+                            karaokeList.playlistInfo.Url,
+                            karaokeList.playlistInfo.Login,
+                            karaokeList.playlistInfo.Password,
                             "_playlist",
                             true
                         );
 
-                        await _playlist.LoginAndLoadDataSFTPAsync();
+                        await loadedPlaylist.LoginAndLoadDataSFTPAsync();
 
                     }
                     
                     // When a load fails, the local table is left untouched, so the tracks stored
                     // before are still shown.
-                    if (_playlist == null || _playlist.list == null)
+                    if (loadedPlaylist == null || loadedPlaylist.list == null)
                     {
-                        Debug.LogWarning("Не удалось получить список " + clickedKarList.playlistInfo.Name + "; локальная БД не изменена");
+                        Debug.LogWarning("Не удалось получить список " + karaokeList.playlistInfo.Name + "; локальная БД не изменена");
                         continue;
                     }
                     
                     List<Playlist.TrackData> serverData;
                     // Only HTTP gives server track data with modified_at. SFTP entries are built
                     // from the names and paths, with modified_at set to null.
-                    if (clickedKarList.playlistInfo.Type == 1)
+                    if (karaokeList.playlistInfo.Type == 1)
                     {
-                        serverData = _playlist.serverTracks;
+                        serverData = loadedPlaylist.serverTracks;
                     }
                     else
                     {
-                        serverData = _playlist.list.Select(t => new Playlist.TrackData { name = t.name, path = t.path, modified_at = null}).ToList();
+                        serverData = loadedPlaylist.list.Select(t => new Playlist.TrackData { name = t.name, path = t.path, modified_at = null}).ToList();
                     }
 
                     if (serverData == null)
                     {
-                        Debug.LogWarning("Пустой/некорректный ответ " + clickedKarList.playlistInfo.Name + "; синхронизация пропущена");
+                        Debug.LogWarning("Пустой/некорректный ответ " + karaokeList.playlistInfo.Name + "; синхронизация пропущена");
                         continue;
                     }
                     
                     try
                     {
                         await SQL.PlaylistStatic.SyncServerTracks(
-                            clickedKarList.playlistInfo.Name,
+                            karaokeList.playlistInfo.Name,
                             serverData
                         );
                         
-                        List<(string name, string path)> tracks = await SQL.PlaylistStatic.GetTracksAsync(clickedKarList.playlistInfo.Name);
+                        List<(string name, string path)> tracks = await SQL.PlaylistStatic.GetTracksAsync(karaokeList.playlistInfo.Name);
                         if (tracks != null)
                         {
                             // The list is changed in place, so a list view that already uses it as
                             // itemsSource sees the new tracks after the rebuild.
-                            clickedKarList.list.Clear();
-                            clickedKarList.list.AddRange(tracks);
+                            karaokeList.list.Clear();
+                            karaokeList.list.AddRange(tracks);
                             InitializeListViewCollection();
                         }
                         
                     }
                     catch (System.Exception e)
                     {
-                        Debug.LogError($"Ошибка синхронизации {clickedKarList.playlistInfo.Name}: {e}");
+                        Debug.LogError($"Ошибка синхронизации {karaokeList.playlistInfo.Name}: {e}");
                     }
                     
-                    _playlist = null;
+                    loadedPlaylist = null;
                     
                 }
             }
@@ -442,10 +442,10 @@ public class CollectionController : MonoBehaviour
     /// </summary>
     public void OnDragDrop(List<string> listPath, Vector3 point)
     {
-        Vector2 screenPos = ScreenToPanel(_root.WorldToLocal(point));
+        Vector2 panelPos = ScreenToPanel(_root.WorldToLocal(point));
 
-        bool isOverPlaylist = _listViewPlaylist.worldBound.Contains(screenPos);
-        bool isOverViewList = _listViewCollection.worldBound.Contains(screenPos);
+        bool isOverPlaylist = _listViewPlaylist.worldBound.Contains(panelPos);
+        bool isOverViewList = _listViewCollection.worldBound.Contains(panelPos);
         
         foreach (string path in listPath)
         {
@@ -453,18 +453,18 @@ public class CollectionController : MonoBehaviour
             {
                 if (isOverPlaylist)
                 {
-                    List<string> lisVkzFiles = ApplicationData.FindAllExtFiles(path, "vkz");
-                    foreach (string vkzPath in lisVkzFiles)
+                    List<string> vkzFiles = ApplicationData.FindAllExtFiles(path, "vkz");
+                    foreach (string vkzPath in vkzFiles)
                     {
                         AddToPlaylist(Path.GetFileNameWithoutExtension(vkzPath),vkzPath);
                     }
                 }
                 else if(isOverViewList)
                 {
-                    List<string> lisVkzFiles = ApplicationData.FindAllExtFiles(path, "vkz");
+                    List<string> vkzFiles = ApplicationData.FindAllExtFiles(path, "vkz");
                     // This AddTracks call is not awaited, so the list view may refresh before the
                     // rows are written to the database.
-                    SQL.PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, lisVkzFiles);
+                    SQL.PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, vkzFiles);
                     _currentCollection.AddTracks(path);
                     InitializeListViewCollection();
                 }
@@ -483,9 +483,9 @@ public class CollectionController : MonoBehaviour
                 {
                     if (path.Contains(".vkz") || path.Contains(".VKZ"))
                     {
-                        List<string> lisVkzFiles = new List<string>{path};
-                        SQL.PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, lisVkzFiles);
-                        _currentCollection.AddTracks(lisVkzFiles);
+                        List<string> vkzFiles = new List<string>{path};
+                        SQL.PlaylistStatic.AddTracks(_currentCollection.playlistInfo.Name, vkzFiles);
+                        _currentCollection.AddTracks(vkzFiles);
                         InitializeListViewCollection();
                     }
                 }
@@ -520,7 +520,7 @@ public class CollectionController : MonoBehaviour
         labelIconFlex.style.minWidth = 80;
         labelIconFlex.style.right = 10;
         
-        var label3 = new Label
+        var backLabel = new Label
         {
             name = "back-label", 
             text = "",
@@ -530,9 +530,9 @@ public class CollectionController : MonoBehaviour
                 unityTextAlign = TextAnchor.MiddleLeft,
             }
         };
-        labelIconFlex.Add(label3);
+        labelIconFlex.Add(backLabel);
         
-        var label1 = new Label
+        var onlineLabel = new Label
         {
             name = "online-label",
             text = "",
@@ -542,9 +542,9 @@ public class CollectionController : MonoBehaviour
                 unityTextAlign = TextAnchor.MiddleCenter,
             }
         };
-        labelIconFlex.Add(label1);
+        labelIconFlex.Add(onlineLabel);
         
-        var label2 = new Label
+        var favouriteLabel = new Label
         {
             name = "favourite-label",
             text = "☆",
@@ -554,7 +554,7 @@ public class CollectionController : MonoBehaviour
                 unityTextAlign = TextAnchor.MiddleLeft,
             }
         };
-        labelIconFlex.Add(label2);
+        labelIconFlex.Add(favouriteLabel);
         
         item.Add(label);
         item.Add(labelIconFlex);
@@ -592,7 +592,7 @@ public class CollectionController : MonoBehaviour
             return;
         }
         
-        var tuple = ((string name, string path))list[index];
+        var tuple = list[index];
         if (tuple.name == null || tuple.path == null)
         {
             return;
@@ -652,8 +652,7 @@ public class CollectionController : MonoBehaviour
         }
 
         // This cast throws if the row was never bound, because userData is still null then.
-        var userData = ((string path, string name, int index))item.userData;
-        var (oldPath, name, index) = userData;
+        var (oldPath, name, index) = ((string path, string name, int index))item.userData;
 
         if (_listViewCollection.itemsSource is not List<(string name, string path)> list || index < 0 || index >= list.Count)
             return;
@@ -686,7 +685,7 @@ public class CollectionController : MonoBehaviour
             return;
         }
         
-        var tuple = ((string name, string path))list[index];
+        var tuple = list[index];
 
         item.Q<Label>("name-label").text = tuple.name;
         var favouriteLabel = item.Q<Label>("favourite-label");
@@ -719,7 +718,7 @@ public class CollectionController : MonoBehaviour
 
             if (item.userData is not ValueTuple<string, string, int> itemData)
             {
-                return;;
+                return;
             }
             
             var (clickedPath, clickedName, clickedIndex) = itemData;
@@ -908,11 +907,11 @@ public class CollectionController : MonoBehaviour
         item.AddToClassList("dragging");
     }
 
-    private void UpdateDragGhostPosition(Vector2 mouseOnScreenPosition)
+    private void UpdateDragGhostPosition(Vector2 panelPosition)
     {
         if (_currentDragGhost == null) return;
         
-        _currentDragGhost.transform.position = PanelToScreen(new Vector2(mouseOnScreenPosition.x, mouseOnScreenPosition.y));
+        _currentDragGhost.transform.position = PanelToScreen(panelPosition);
     }
 
     private void ResetDrag()
@@ -957,10 +956,10 @@ public class CollectionController : MonoBehaviour
             panelPosition.y * uiScale);
     }
     
-    public Vector2 ScreenToPanel(Vector2 panelPosition)
+    public Vector2 ScreenToPanel(Vector2 screenPosition)
     {
-        return new Vector2(panelPosition.x / uiScale,
-            panelPosition.y / uiScale);
+        return new Vector2(screenPosition.x / uiScale,
+            screenPosition.y / uiScale);
     }
     
     private void ShowContextMenuPlaylistItem(Vector2 screenPosition, string name, string path, int index)
@@ -1380,7 +1379,7 @@ public class CollectionController : MonoBehaviour
     
     public async void CreateDatabase(string tableName = "Tracks")
     {
-        using (SqliteConnection connection = new SqliteConnection(connectionPath))
+        using (SqliteConnection connection = new SqliteConnection(connectionString))
         {
             await connection.OpenAsync();
             using (SqliteCommand command = connection.CreateCommand())
@@ -1404,9 +1403,9 @@ public class CollectionController : MonoBehaviour
             return Directory.GetFiles(path, "*.vkz", SearchOption.AllDirectories
                 ).Select(f => Path.GetFullPath(f)).ToList();
         }
-        catch (Exception arg)
+        catch (Exception e)
         {
-            Debug.Log(arg.Message);
+            Debug.Log(e.Message);
             Instantiate(this.dialogPrefab, this.dialogTransform).GetComponent<Dialog>().Setup("Внимание!", 
                 "VKZ-файлы не найдены!", 2);
             return new List<string>();
@@ -1443,7 +1442,7 @@ public class CollectionController : MonoBehaviour
     {
         await Task.Run(() =>
         {
-            using (SqliteConnection connection = new SqliteConnection(connectionPath + ";Timeout=300"))
+            using (SqliteConnection connection = new SqliteConnection(connectionString + ";Timeout=300"))
             {
                 connection.Open();
                 
