@@ -21,10 +21,10 @@ class Program
         Console.WriteLine($"Target directory: {targetDir}");
         Console.WriteLine("Waiting for the game to close...");
 
-        string[] processName = new string[] { "Areonix" };
+        string processName = "Areonix";
 
         // Wait for the main process to finish
-        while (Process.GetProcessesByName(processName[0]).Any())
+        while (Process.GetProcessesByName(processName).Any())
         {
             Thread.Sleep(1000);
         }

@@ -32,8 +32,8 @@ public class PlaylistController :  MonoBehaviour
             // With an empty queue the playlist is stopped only when nothing is playing, so a song
             // in progress is left running.
             if (!ApplicationData.KARAOKECONTROLLER.isPlaying) StopPlaylist(true);
-            GameObject dialogPref = Instantiate(dialogPrefab, dialogCanvas);
-            dialogPref.GetComponent<Dialog>().Setup("Внимание!", "Плейлист пуст!", 2);
+            GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+            dialog.GetComponent<Dialog>().Setup("Внимание!", "Плейлист пуст!", 2);
             return;
         }
         string url = ApplicationData.collectionController._allTracksPlaylist[0].path;
@@ -68,14 +68,12 @@ public class PlaylistController :  MonoBehaviour
             // another caller empties it between the two checks.
             if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
             {
-                GameObject dialogPref = Instantiate(dialogPrefab, dialogCanvas);
-                dialogPref.GetComponent<Dialog>().Setup("Внимание!", "Плейлист закончился!", 2);
+                GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+                dialog.GetComponent<Dialog>().Setup("Внимание!", "Плейлист закончился!", 2);
                 StopPlaylist(false);
                 return;
             }
-            var _allTracksPlaylist0 = ApplicationData.collectionController._allTracksPlaylist[0];
-
-            ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.path);
+            ApplicationData.KARAOKECONTROLLER.StartVKZ(ApplicationData.collectionController._allTracksPlaylist[0].path);
             // The track is removed only after it starts, so index 0 is always the track being
             // started.
             ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
@@ -91,14 +89,14 @@ public class PlaylistController :  MonoBehaviour
     {
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
-            GameObject dialogPref = Instantiate(dialogPrefab, dialogCanvas);
-            dialogPref.GetComponent<Dialog>().Setup("Внимание!", "Плейлист пуст!", 2);
+            GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+            dialog.GetComponent<Dialog>().Setup("Внимание!", "Плейлист пуст!", 2);
             return;
         }
-        Button ButtoninitUIToolkit = InitUIToolkit.Instance.playlistStartBtn;
+        Button startButton = InitUIToolkit.Instance.playlistStartBtn;
         ApplicationData.playPlaylist = true;
         
-        ButtoninitUIToolkit.AddToClassList("active");
+        startButton.AddToClassList("active");
         NextTrack();
     }
     /// <summary>
@@ -107,10 +105,10 @@ public class PlaylistController :  MonoBehaviour
     public void StopPlaylist(bool button)
     {
         StopAllCoroutines();
-        Button ButtoninitUIToolkit = InitUIToolkit.Instance.playlistStartBtn;
+        Button startButton = InitUIToolkit.Instance.playlistStartBtn;
         ApplicationData.playPlaylist = false;
 
-        ButtoninitUIToolkit.RemoveFromClassList("active");
+        startButton.RemoveFromClassList("active");
         ApplicationData.KARAOKECONTROLLER.StopBtn(button);
     }
 
@@ -139,13 +137,12 @@ public class PlaylistController :  MonoBehaviour
         Debug.Log("Дождались");
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
-            GameObject dialogPref = Instantiate(dialogPrefab, dialogCanvas);
-            dialogPref.GetComponent<Dialog>().Setup("Внимание!", "Плейлист закончился!", 2);
+            GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+            dialog.GetComponent<Dialog>().Setup("Внимание!", "Плейлист закончился!", 2);
             StopPlaylist(false);
             yield break;
         }
-        var _allTracksPlaylist0 = ApplicationData.collectionController._allTracksPlaylist[0];
-        ApplicationData.KARAOKECONTROLLER.StartVKZ(_allTracksPlaylist0.path);
+        ApplicationData.KARAOKECONTROLLER.StartVKZ(ApplicationData.collectionController._allTracksPlaylist[0].path);
         ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
         ApplicationData.collectionController.InitializeListViewPlaylist(false);
     }
@@ -200,11 +197,11 @@ public class PlaylistController :  MonoBehaviour
             {
                
                 string fileName = Path.GetFileNameWithoutExtension(url).Replace("=", "-");
-                float dl = ApplicationData.playlistDelay; 
+                float delay = ApplicationData.playlistDelay; 
                 // Repeats the 1.5 s minimum from ExecuteAfterDelay so the estimate matches the
                 // real pause.
-                if (ApplicationData.scoreKarManager.modeDropdown.value != 0 && dl < 1) dl = 1.5f;
-                nextTrackNameTXT.text = "Следующий трек: " + fileName + "; через " + FormatTime( dl + KARAOKECONTROLLER.timeRemaningSec);
+                if (ApplicationData.scoreKarManager.modeDropdown.value != 0 && delay < 1) delay = 1.5f;
+                nextTrackNameTXT.text = "Следующий трек: " + fileName + "; через " + FormatTime( delay + KARAOKECONTROLLER.timeRemaningSec);
             }
 
         }

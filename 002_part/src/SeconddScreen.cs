@@ -169,9 +169,9 @@ public class SeconddScreen : MonoBehaviour
                 // fullscreen at display 0's native size.
                 if (!ApplicationData.STANDALONE)
                 {
-                    int secondScreenWidth = Display.displays[0].systemWidth;
-                    int secondScreenHeight = Display.displays[0].systemHeight;
-                    Screen.SetResolution(secondScreenWidth, secondScreenHeight, true);
+                    int width = Display.displays[0].systemWidth;
+                    int height = Display.displays[0].systemHeight;
+                    Screen.SetResolution(width, height, true);
                     Screen.fullScreen = true;
                 }
             }
