@@ -7,7 +7,7 @@ using SQL;
 using UnityEngine;
 using Xunit;
 
-// Collections (issue 3): the SQL classes over Database.db, the web-collection server's replacement and the local sshd
+// Collections: the SQL classes over Database.db, the web-collection server's replacement and the local sshd
 // that .ci/run starts (SFTP_PORT, SFTP_USER, SFTP_PASSWORD; the same defaults as there).
 public class CollectionTests : IDisposable
 {

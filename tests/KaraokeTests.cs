@@ -8,7 +8,7 @@ using SQL;
 using UnityEngine;
 using Xunit;
 
-// Karaoke playback (issue 4): KARAOKECONTROLLER in the host's scene, driven by typed commands. Frames run at once
+// Karaoke playback: KARAOKECONTROLLER in the host's scene, driven by typed commands. Frames run at once
 // (0.05 s of song time each); Until gives background work (file and network loads) the clock it needs.
 public class KaraokeTests : IDisposable
 {

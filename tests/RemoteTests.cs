@@ -12,7 +12,7 @@ using SQL;
 using UnityEngine;
 using Xunit;
 
-// Remote control (issue 7): FileServer's endpoints over HTTP on 127.0.0.1, with the scene running in the host and two
+// Remote control: FileServer's endpoints over HTTP on 127.0.0.1, with the scene running in the host and two
 // local collections ("Песни", "Другие") of generated .vkz tracks in its database.
 public class RemoteTests : IDisposable
 {

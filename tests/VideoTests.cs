@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.Video;
 using Xunit;
 
-// Background video and pictures (issue 5): VideoPlayerController in the host's scene, driven by the settings, the
+// Background video and pictures: VideoPlayerController in the host's scene, driven by the settings, the
 // videophone buttons, F2 and the remote.
 public class VideoTests : IDisposable
 {
