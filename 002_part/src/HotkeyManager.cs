@@ -732,8 +732,8 @@ public class HotkeyManager : MonoBehaviour
             }
             else
             {
-                // Shown as primary + alternate. This matches the order the recorder writes first +
-                // second.
+                // Shown as primary + alternate: the key pressed, then the one the recorder took as
+                // the modifier held first.
                 texts[1].text = hotkey.primaryKey.ToString() + " + " + hotkey.alternateKey.ToString();
             }
         }
